@@ -1,3 +1,4 @@
+using NLog;
 using System.Linq;
 using Logger = NLog.Logger;
 

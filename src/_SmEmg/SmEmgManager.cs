@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using InTheHand.Net.Sockets;
 
 using NLog;
-using SmartEmgLib.Frames;
 using SmartEmgLib.Utils;
 
 namespace SmartEmgLib._SmEmg
