@@ -861,14 +861,6 @@ namespace SmartEmgLib._SmEmg
 
 
 
-                //Enqueue 
-                if (McuMode == DataModeE.Events)
-                    SmEmg.EnablePacketEvents = true;
-
-
-                //EVENT
-                //eVENT     
-                Status = StatusE.Started;
                 NumStarted = (int)_barrierStart.GetCount();
                 // Any previous orchestrator is stopped before a new one replaces it, so two
                 // orchestrators never consume the same sensors.
@@ -878,6 +870,10 @@ namespace SmartEmgLib._SmEmg
                 // sensors in CH0_1 mode give 3 * 2 = 6 streams.
                 Orchestrator = new SmFrameOrchestrator(NumStarted * NumChannels, OrchestratorMode, EventsFrequency, DataFrequency);
                 Orchestrator.Start(SmEmgList.ToArray());
+                // Frames reach the orchestrator, and callers are told Started, only once it runs.
+                if (McuMode == DataModeE.Events)
+                    SmEmg.EnablePacketEvents = true;
+                Status = StatusE.Started;
                 EvtEmgManager_Started?.Invoke(this);
             }
         }
