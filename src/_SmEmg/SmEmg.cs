@@ -1288,8 +1288,15 @@ namespace SmartEmgLib._SmEmg
             _changeGain = true;
         }
 
+        /// <summary>
+        /// Writes the frames kept since StartSaveStream, one stream per active channel.
+        /// </summary>
         public void SaveStream(string path)
         {
+            var record = new SmEmgFileRecord(_n_channels, SampleFrequency);
+            foreach (var frame in GetSavedData())
+                record.AddFrame(frame);
+            record.ToFile(path);
         }
 
         public SmEmgConfig toSmEmgConfig()

@@ -69,6 +69,7 @@ namespace SmartEmgLib._SmEmg
 
 
         SmEmgFrameStream[] _streams;
+        IIRFilter[] _filters;
         bool _firstFrameReceived;
         int _samplingFrequency;
         int _expectedTimePeriod_us;
@@ -147,7 +148,11 @@ namespace SmartEmgLib._SmEmg
         {
             try
             {
-
+                _filters = new IIRFilter[_numberOfChannels];
+                for (int ch = 0; ch < _numberOfChannels; ch++)
+                {
+                    _filters[ch] = IIRFilter.FirstOrder(f_cutoff, _samplingFrequency);
+                }
             }
             catch (Exception __ex)
             {
@@ -158,9 +163,15 @@ namespace SmartEmgLib._SmEmg
             }
         }
 
+        /// <summary>
+        /// Each filter keeps its last output, so the samples that follow carry on without a jump.
+        /// </summary>
         public void SetFilterCutoff(double f_cutoff)
         {
-            CreteFilters(f_cutoff);
+            foreach (var filter in _filters)
+            {
+                filter.SetCutOffFreq(f_cutoff, _samplingFrequency);
+            }
         }
 
         int _demoCounter;
@@ -422,7 +433,8 @@ namespace SmartEmgLib._SmEmg
                     long time = (long)(1000 * (_t1 * 0.1 + (deltaTimeOfEachSample * i)));
                     double sample = _bufferedSamples[ch, i];
 
-                    SmEmgFrameSample s = new SmEmgFrameSample(time, sample, streams[ch].StreamUid, _expectedTimePeriod_us);
+                    // The demo counter check below keeps reading the raw value.
+                    SmEmgFrameSample s = new SmEmgFrameSample(time, EnableFilter ? _filters[ch].GetValue(sample) : sample, streams[ch].StreamUid, _expectedTimePeriod_us);
 
                     if (_demo && ch == 0)
                     {

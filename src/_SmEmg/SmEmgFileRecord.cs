@@ -52,9 +52,7 @@ namespace SmartEmgLib._SmEmg
 
         public void ToFile(string filePath)
         {
-            // OpenOrCreate does not truncate, so writing over a longer existing file leaves stale
-            // bytes after the new data.
-            using (var writer = new BinaryWriter(File.Open(filePath, FileMode.OpenOrCreate)))
+            using (var writer = new BinaryWriter(File.Open(filePath, FileMode.Create)))
             {
                 writer.Write(VER);
 

@@ -1242,7 +1242,23 @@ namespace SmartEmgLib._SmEmg
         {
             try
             {
-                throw new NotSupportedException();
+                // One row per sync frame: the time in ms from the first row, then the values of
+                // every channel of every sensor, with a dot as decimal point whatever the culture.
+                var aux = en_mV ? "_mV" : "";
+                string arch = name + "_sync_ms_" + aux + ".csv";
+                double timer_ms = 0;
+                double inc_ms = (1000 / freq);
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(dir, arch)))
+                {
+                    foreach (var frame in emgData)
+                    {
+                        sw.Write(string.Format("{0};", timer_ms).Replace(",", "."));
+                        timer_ms = timer_ms + inc_ms;
+                        var values = frame.Samples.Take(nEmg * nChannels).Select(v => string.Format("{0}", v).Replace(",", "."));
+                        sw.Write(string.Join(",", values));
+                        sw.Write("\n");
+                    }
+                }
             }
             catch (Exception Ex)
             {

@@ -90,9 +90,9 @@ namespace SmartEmgLib._SmEmg
             _dataOutMode = dataaMode;
             TotalNumStreams = totNumChannels;
 
-            // Both periods come from evtRefreshFreq; dataFreq is not used. At 100 Hz that gives
-            // 10,000 us per frame and 10 ms per event.
-            DataPeriod_us = (1000.0 * 1000 / (double)evtRefreshFreq);
+            // A frame lasts one sample period, as the samples' FrameId does; events follow
+            // evtRefreshFreq. At 500 Hz and 100 Hz that gives 2,000 us per frame and 10 ms per event.
+            DataPeriod_us = (1000.0 * 1000 / (double)dataFreq);
             EventPeriod_ms = (1000.0 / (double)evtRefreshFreq);
 
             _evtRefreshFreq = evtRefreshFreq;

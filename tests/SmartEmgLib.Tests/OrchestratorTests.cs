@@ -22,6 +22,8 @@ namespace SmartEmgLib.Tests
             var frames = orchestrator.PushValue(Samples(0, 14)).Concat(orchestrator.PushValue(Samples(1, 14))).ToArray();
 
             Assert.Equal(new[] { 11, 12, 13, 14 }, frames.Select(f => f.FrameId));
+            // One sample period (500 Hz) apart, at the time of their samples, whatever the event rate.
+            Assert.Equal(new double[] { 22000, 24000, 26000, 28000 }, frames.Select(f => f.Time_us));
             Assert.Equal(new double[] { 11, 111 }, frames[0].Samples);
             Assert.Equal(new double[] { 12, 111 }, frames[1].Samples);
             Assert.Equal(new double[] { 13, 113 }, frames[2].Samples);

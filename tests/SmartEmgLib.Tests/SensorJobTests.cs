@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -39,12 +40,19 @@ namespace SmartEmgLib.Tests
             await Manager.ConnectAsync();
         }
 
-        internal async Task Start(SmEmg.AmpGainE gain, params string[] addresses)
+        internal async Task Start(string[] addresses, bool filterEnabled = true)
         {
             await Connect(addresses);
             Assert.All(Manager.SyncAll_Sync(), Assert.True);
-            await Manager.StartAllEmg(gain);
+            await Manager.StartAllEmg(SmEmg.AmpGainE.HighGain, filterEnabled: filterEnabled);
             WaitFor(() => Manager.Started);
+        }
+
+        static string NewFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            return dir;
         }
 
         /// <summary>
@@ -135,7 +143,7 @@ namespace SmartEmgLib.Tests
         [InlineData(2)]
         public async Task StartAllEmg_GivesSyncedFramesInAdcCodesAndInMilliVolts(int sensors)
         {
-            await Start(SmEmg.AmpGainE.HighGain, new[] { SensorA, SensorB }.Take(sensors).ToArray());
+            await Start(new[] { SensorA, SensorB }.Take(sensors).ToArray());
 
             var codes = Frames(false);
             Assert.All(codes, f => Assert.Equal(2 * sensors, f.Samples.Length));
@@ -161,7 +169,7 @@ namespace SmartEmgLib.Tests
                     frames.AddRange(f);
             };
 
-            await Start(SmEmg.AmpGainE.HighGain, SensorA, SensorB);
+            await Start(new[] { SensorA, SensorB });
 
             WaitFor(() => { lock (frames) return frames.Count > 100; });
             lock (frames)
@@ -171,7 +179,7 @@ namespace SmartEmgLib.Tests
         [Fact]
         public async Task DoBaseline_CalibratesEachChannelOnItsMean()
         {
-            await Start(SmEmg.AmpGainE.HighGain, SensorA);
+            await Start(new[] { SensorA });
             int calibrations = 0;
             Manager.EvtEmgItem_CalibFinished += (emg, calib) => Interlocked.Increment(ref calibrations);
             WaitFor(() => calibrations == 1); // the one that every start makes
@@ -186,7 +194,7 @@ namespace SmartEmgLib.Tests
         [Fact]
         public async Task ChangeGain_WhileStarted_ChangesTheSensorGain()
         {
-            await Start(SmEmg.AmpGainE.HighGain, SensorA);
+            await Start(new[] { SensorA });
             var high = Frames(false, 200);
 
             Manager.ChangeGain(SmEmg.AmpGainE.LowGain);
@@ -200,7 +208,7 @@ namespace SmartEmgLib.Tests
         [Fact]
         public async Task StopAllEmg_StopsEverySensor()
         {
-            await Start(SmEmg.AmpGainE.HighGain, SensorA, SensorB);
+            await Start(new[] { SensorA, SensorB });
 
             Manager.StopAllEmg();
 
@@ -248,8 +256,7 @@ namespace SmartEmgLib.Tests
         [Fact]
         public async Task RegisterDevices_RoundTrip()
         {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
+            var dir = NewFolder();
             File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a sensor");
             await Connect(SensorA, SensorB);
 
@@ -269,6 +276,79 @@ namespace SmartEmgLib.Tests
 
             SmEmgManager.DeRegisterDevices(configs, dir);
             Assert.Empty(SmEmgManager.GetRegisterDevices(dir));
+        }
+
+        [Fact]
+        public async Task SetFilterStatus_OnTheRun_SmoothsTheSignal()
+        {
+            await Start(new[] { SensorA }, filterEnabled: false);
+            var raw = Frames(false, 200);
+
+            Manager.SetFilterCutOff(20);
+            Manager.SetFilterStatus(true);
+            Thread.Sleep(200);
+            Manager.GetAllFrameAvaliable(false);
+            var filtered = Frames(false, 200);
+
+            Func<SmEmgSyncFrame[], double> steps = f => f.Skip(1).Select((x, i) => Math.Abs(x.Samples[0] - f[i].Samples[0])).Average();
+            Assert.True(steps(filtered) < 0.5 * steps(raw));
+        }
+
+        [Fact]
+        public async Task SaveFile_WritesARowPerSavedFrame()
+        {
+            await Start(new[] { SensorA, SensorB });
+            Manager.StartSave();
+            Thread.Sleep(500);
+            Manager.StopSave();
+            var dir = NewFolder();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("it-IT");
+            try
+            {
+                Manager.SaveFile(dir);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            var saved = Manager.GetSavedFrames(true);
+            var rows = File.ReadAllLines(Path.Combine(dir, "emg_sync_ms__mV.csv"));
+            Assert.Equal(saved.Length, rows.Length);
+            for (int i = 0; i < rows.Length; i++)
+            {
+                var fields = rows[i].Split(';');
+                Assert.Equal(i * 2.0, double.Parse(fields[0], CultureInfo.InvariantCulture), 6);
+                var values = fields[1].Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                Assert.Equal(4, values.Length);
+                for (int j = 0; j < values.Length; j++)
+                    Assert.Equal(saved[i].Samples[j], values[j], 9);
+            }
+        }
+
+        [Fact]
+        public async Task SaveStream_WritesTheKeptFramesAsARecord()
+        {
+            await Start(new[] { SensorA });
+            var emg = Manager.SmEmgList[0];
+            emg.StartSaveStream();
+            Thread.Sleep(500);
+            emg.StopSaveStream();
+            var path = Path.Combine(NewFolder(), "emg0.rec");
+            File.WriteAllBytes(path, new byte[1 << 20]);
+
+            emg.SaveStream(path);
+
+            var record = SmEmgFileRecord.FromFile(path);
+            var kept = emg.GetSavedData();
+            Assert.Equal(500, record.Frequency);
+            Assert.Equal(2, record.NumberOfEmg);
+            for (int ch = 0; ch < 2; ch++)
+                Assert.Equal(kept.SelectMany(f => f.Streams[ch].Samples).Select(x => (x.Sample, x.Time_us)),
+                             record.Streams[ch].Samples.Select(x => (x.Sample, x.Time_us)));
+            Assert.NotEmpty(record.Streams[0].Samples);
+            Assert.Equal(4 * 3 + 4 * 2 + 16 * 2 * record.Streams[0].Samples.Count, new FileInfo(path).Length);
         }
     }
 }
