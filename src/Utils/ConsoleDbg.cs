@@ -76,7 +76,7 @@ namespace SmartEmgLib.Utils
         }
         public static string Dbg(this byte d, string header = "")
         {
-            return ($"${header} b:{BinaryHelper.ToBinary(d)} val:{d}");
+            return ($"{header} b:{BinaryHelper.ToBinary(d)} val:{d}");
         }
 
     }

@@ -35,7 +35,7 @@ namespace SmartEmgLib._SmEmg
         {
             try
             {
-                BluetoothClient _bluetoothClient = new BluetoothClient();
+                using BluetoothClient _bluetoothClient = new BluetoothClient();
 
                 // look for available device that need the authentication
                 IReadOnlyCollection<BluetoothDeviceInfo> devices = _bluetoothClient.DiscoverDevices();  // runs for 10 second

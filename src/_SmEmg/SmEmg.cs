@@ -525,12 +525,19 @@ namespace SmartEmgLib._SmEmg
         {
             Monitor.Enter(_channelBusy);
             var cmdLen = 8;
-            CmdGetFullSerial();
-            var response = _readerH.ReadUntil(ref _stream, cmdLen, 1500);
-            Monitor.Exit(_channelBusy);
+            byte[] response;
+            try
+            {
+                CmdGetFullSerial();
+                response = _readerH.ReadUntil(ref _stream, cmdLen, 1500);
+            }
+            finally
+            {
+                Monitor.Exit(_channelBusy);
+            }
             // The reply is 8 bytes: the echo, a 2-byte product id, a 4-byte serial and the CRC,
             // all little-endian. On failure both values come back as zero.
-            if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen && response[0] == 131))
+            if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen || response[0] == 131))
             {
                 var msg = $"Serial Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
                     $"byteReaded:{response.Length}/{cmdLen}";
@@ -557,12 +564,19 @@ namespace SmartEmgLib._SmEmg
             if ((serial < len) && (serial > 0))
             {
                 Monitor.Enter(_channelBusy);
-                CmdWriteFullSerial(PRODUCT_ID, serial);
                 var cmdLen = 8;
-                CmdGetFullSerial();
-                var response = _readerH.ReadUntil(ref _stream, cmdLen, 1500);
-                Monitor.Exit(_channelBusy);
-                if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen && response[0] == 130))
+                byte[] response;
+                try
+                {
+                    CmdWriteFullSerial(PRODUCT_ID, serial);
+                    CmdGetFullSerial();
+                    response = _readerH.ReadUntil(ref _stream, cmdLen, 1500);
+                }
+                finally
+                {
+                    Monitor.Exit(_channelBusy);
+                }
+                if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen || response[0] == 130))
                 {
                     var msg = $"Serial Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
                         $"byteReaded:{response.Length}/{cmdLen}";
@@ -577,8 +591,7 @@ namespace SmartEmgLib._SmEmg
                     AnotarLogger.Trace(Empty + msg);
                     msg = $"Serial {readSerial} [{serial} ]";
                     AnotarLogger.Trace(Empty + msg);
-                    // The requested serial is returned, not readSerial. readSerial is only logged.
-                    return new uint[2] { productId, serial };
+                    return new uint[2] { productId, readSerial };
                 }
             }
             return new uint[2];
@@ -598,100 +611,103 @@ namespace SmartEmgLib._SmEmg
         {
             var cmdLen = 6;
             Monitor.Enter(_channelBusy);
-
-            // Both timers must run before any round trip is measured. The aux timer is restarted
-            // so the delays measured here are relative to this sync only.
-            _mainTimer.StartThreadSafe();
-            _auxTimer.StartThreadSafe();
-            _auxTimer.Restart();
-            Thread.Sleep(2);
-            // Sampling is force-stopped and the input is flushed so that leftover data frames are
-            // not read as sync replies.
-            StopAsync(force: true);
-            _readerH.ActiveFlush(ref _stream, 50);
-
-            // This waits for the acquisition loop to clear _started, giving up after 5000 ms
-            // measured on the aux timer.
-            if (ThradWaitUntil.WaitUntilPosOrExpired(ref _started, ref _auxTimer, 5000))
-            {
-                Console.WriteLine("Expired");
-            }
-
             var syncList = new List<object>();
-            var channelDelays = new List<double>();
-
-            var exitFlag = false;
-
-            var i = 0;
-
-            var initialSync = _startSyncTimerOnMCU(cmdLen);
-            channelDelays.Add(initialSync.ChannelDelay_us);
-
-            while ((!exitFlag) && (i < syncIters))
+            try
             {
-                // The 1000 us default is only kept for an algorithm value that is not matched
-                // below.
-                long compensation = 1000;
-                switch (alg)
+                // Both timers must run before any round trip is measured. The aux timer is restarted
+                // so the delays measured here are relative to this sync only.
+                _mainTimer.StartThreadSafe();
+                _auxTimer.StartThreadSafe();
+                _auxTimer.Restart();
+                Thread.Sleep(2);
+                // Sampling is force-stopped and the input is flushed so that leftover data frames are
+                // not read as sync replies.
+                StopAsync(force: true);
+                _readerH.ActiveFlush(ref _stream, 50);
+
+                // This waits for the acquisition loop to clear _started, giving up after 5000 ms
+                // measured on the aux timer.
+                if (ThradWaitUntil.WaitUntilPosOrExpired(ref _started, ref _auxTimer, 5000))
                 {
-                    case SyncDelayAlgE.LastValue:
-                        compensation = (long)channelDelays.Last();
-                        break;
-
-                    case SyncDelayAlgE.LastValuePlusAverage:
-                        // The cast applies to the sum before the halving. For example, a last
-                        // delay of 3,000 us and an average of 2,000 us give (5,000)/2 = 2,500 us.
-                        compensation = (long)(channelDelays.Last() + channelDelays.Average()) / 2;
-                        break;
-
-                    default:
-                        break;
+                    Console.WriteLine("Expired");
                 }
 
-                var rSync = _sendSyncAndResponse(compensation, cmdLen);
+                var channelDelays = new List<double>();
 
-                // A failed sync returns early, and it must release the channel lock itself because
-                // the normal release at the end is skipped.
-                if (!rSync.Valid)
+                var exitFlag = false;
+
+                var i = 0;
+
+                var initialSync = _startSyncTimerOnMCU(cmdLen);
+                channelDelays.Add(initialSync.ChannelDelay_us);
+
+                while ((!exitFlag) && (i < syncIters))
                 {
-                    SyncStatus = SyncStatusE.SyncError;
-                    Monitor.Exit(_channelBusy);
-                    return false;
-                }
-
-                syncList.Add(rSync);
-                channelDelays.Add(rSync.ChannelDelay_us);
-
-                var inRange = 0;
-                for (int j = 0; j < 3; j++)
-                {
-                    var rVal = _sendValidationAndResponse(cmdLen);
-                    // Delta_us is converted to ms before it is compared with maxDelta_ms. The sign
-                    // is ignored, so the MCU may be ahead of or behind the host.
-                    if (Math.Abs(rVal.Delta_us / 1000) < maxDelta_ms)
+                    // The 1000 us default is only kept for an algorithm value that is not matched
+                    // below.
+                    long compensation = 1000;
+                    switch (alg)
                     {
-                        inRange++;
-                        rVal.InRange = true;
-                    }
-                    syncList.Add(rVal);
-                    channelDelays.Add(rVal.ChannelDelay_us);
-                }
+                        case SyncDelayAlgE.LastValue:
+                            compensation = (long)channelDelays.Last();
+                            break;
 
-                // The timer counts as synchronised when at least 2 of the 3 validations fall
-                // inside the tolerance. Otherwise another sync round is tried, up to syncIters
-                // rounds.
-                if (inRange >= 2)
-                {
-                    exitFlag = true;
-                    SyncStatus = SyncStatusE.Sync;
+                        case SyncDelayAlgE.LastValuePlusAverage:
+                            // The cast applies to the sum before the halving. For example, a last
+                            // delay of 3,000 us and an average of 2,000 us give (5,000)/2 = 2,500 us.
+                            compensation = (long)(channelDelays.Last() + channelDelays.Average()) / 2;
+                            break;
+
+                        default:
+                            break;
+                    }
+
+                    var rSync = _sendSyncAndResponse(compensation, cmdLen);
+
+                    // A failed sync returns early; the channel lock is released on the way out.
+                    if (!rSync.Valid)
+                    {
+                        SyncStatus = SyncStatusE.SyncError;
+                        return false;
+                    }
+
+                    syncList.Add(rSync);
+                    channelDelays.Add(rSync.ChannelDelay_us);
+
+                    var inRange = 0;
+                    for (int j = 0; j < 3; j++)
+                    {
+                        var rVal = _sendValidationAndResponse(cmdLen);
+                        // Delta_us is converted to ms before it is compared with maxDelta_ms. The sign
+                        // is ignored, so the MCU may be ahead of or behind the host.
+                        if (Math.Abs(rVal.Delta_us / 1000) < maxDelta_ms)
+                        {
+                            inRange++;
+                            rVal.InRange = true;
+                        }
+                        syncList.Add(rVal);
+                        channelDelays.Add(rVal.ChannelDelay_us);
+                    }
+
+                    // The timer counts as synchronised when at least 2 of the 3 validations fall
+                    // inside the tolerance. Otherwise another sync round is tried, up to syncIters
+                    // rounds.
+                    if (inRange >= 2)
+                    {
+                        exitFlag = true;
+                        SyncStatus = SyncStatusE.Sync;
+                    }
+                    i++;
                 }
-                i++;
+            }
+            finally
+            {
+                Monitor.Exit(_channelBusy);
             }
 
             // When syncIters runs out without success, the method still returns true and
             // SyncStatus keeps its previous value. Callers need to check SyncStatus, not the
             // return value.
-            Monitor.Exit(_channelBusy);
             var msg = "OnSyncFinished";
             AnotarLogger.Trace(Empty + msg);
             OnSyncFinished(syncList.ToArray());
@@ -876,7 +892,8 @@ namespace SmartEmgLib._SmEmg
                         OnStarted();
 
                         _calib.Start(1000);
-                        _savedData.Clear();
+                        lock (_savedData)
+                            _savedData.Clear();
 
                         // This long first timeout covers the wait for the first byte.
                         // _firstByteTest then shortens it.
@@ -911,6 +928,8 @@ namespace SmartEmgLib._SmEmg
                                 }
 
                                 n = _stream.Read(_blueBuff, 0, _blueBuff.Length);
+                                // A read of 0 bytes means the sensor closed the link.
+                                if (n == 0) Started = false;
 
                                 errCount = 0;
                                 _firstByteTest();
@@ -935,7 +954,8 @@ namespace SmartEmgLib._SmEmg
                                     var sResponse = new SmEmgResponse(sFrame, s);
                                     Status = s;//updating current status of Emg
                                     if (_saveStream)
-                                        _savedData.Enqueue(sFrame);
+                                        lock (_savedData)
+                                            _savedData.Enqueue(sFrame);
                                     if (EnableQueue)
                                         lock (_frameQueue.SyncRoot)
                                         {
@@ -988,6 +1008,11 @@ namespace SmartEmgLib._SmEmg
                         msg = "Stream Error";
                         AnotarLogger.Trace(Empty + msg, dbg);
                         OnStreamError(e);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // Disconnect closed the link while sampling.
+                        OnStopped();
                     }
 
                     msg = tid + " Last Instruction";
@@ -1054,6 +1079,7 @@ namespace SmartEmgLib._SmEmg
 
                     msg = e.StackTrace;
                     AnotarLogger.Error(Empty + msg);
+                    _bclient.Dispose();
                     Connected = false;
                     ConnectionError = true;
 
@@ -1136,7 +1162,8 @@ namespace SmartEmgLib._SmEmg
 
         public void StartSaveStream()
         {
-            _savedData.Clear();
+            lock (_savedData)
+                _savedData.Clear();
             _saveStream = true;
         }
 
@@ -1147,12 +1174,14 @@ namespace SmartEmgLib._SmEmg
 
         public SmEmgFrame[] GetSavedData()
         {
-            return _savedData.Cast<SmEmgFrame>().ToArray();
+            lock (_savedData)
+                return _savedData.Cast<SmEmgFrame>().ToArray();
         }
 
         public void CleartSavedData()
         {
-            _savedData.Clear();
+            lock (_savedData)
+                _savedData.Clear();
         }
 
         public void SetFilterStatus(bool status)

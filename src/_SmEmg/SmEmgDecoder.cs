@@ -133,6 +133,7 @@ namespace SmartEmgLib._SmEmg
                     var m = __ex.Message;
                     var x = __ex;
                     AnotarLogger.ErrorException($"{m}", x);
+                    throw;
                 }
             }
             catch (Exception __ex)
@@ -252,8 +253,8 @@ namespace SmartEmgLib._SmEmg
                         case DecodeStatus.Frame:
                             if (!IsValidFrameByte(currentByte))
                             {
+                                // The byte is read again as a possible head of the next frame.
                                 _resetDecodeStreamOnError();
-                                _queueIdx++;
                                 GlobalErrorsCount++;
 
                                 continue;
@@ -315,8 +316,8 @@ namespace SmartEmgLib._SmEmg
                         case DecodeStatus.Battery:
                             if (!IsValidFrameByte(currentByte))
                             {
+                                // The byte is read again as a possible head of the next frame.
                                 _resetDecodeStreamOnError();
-                                _queueIdx++;
                                 GlobalErrorsCount++;
 
                                 continue;

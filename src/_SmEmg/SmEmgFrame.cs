@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace SmartEmgLib._SmEmg
@@ -22,8 +23,7 @@ namespace SmartEmgLib._SmEmg
 
         public override string ToString()
         {
-            // Throws if Streams is null or the first stream is empty.
-            return string.Format(" EMG{0}: ch0{1} ", EmgId, Streams[0].Samples[0]);
+            return string.Format(" EMG{0}: ch0{1} ", EmgId, Streams?.FirstOrDefault()?.Samples.FirstOrDefault());
         }
 
 

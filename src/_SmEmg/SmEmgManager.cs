@@ -27,6 +27,7 @@ namespace SmartEmgLib._SmEmg
         private readonly ThreadSafeBarrier _barrierFirstByte = new ThreadSafeBarrier();
         private readonly ThreadSafeBarrier _barrierStop = new ThreadSafeBarrier();
         private readonly ThreadSafeBarrier _barrierDisconnect = new ThreadSafeBarrier();
+        private readonly ThreadSafeBarrier _barrierConnect = new ThreadSafeBarrier();
         private readonly ThreadSafeCounter _successfulConnections = new ThreadSafeCounter();
         private readonly ThreadSafeCounter _failedConnection = new ThreadSafeCounter();
 
@@ -387,12 +388,13 @@ namespace SmartEmgLib._SmEmg
 
         /// <summary>
         /// The address is parsed as a hexadecimal number, with no separators allowed. Input that is
-        /// not valid hex throws instead of returning null.
+        /// not valid hex returns null.
         /// </summary>
         public static BluetoothDeviceInfo getNewBluetoothDeviceInfo(string addr)
         {
-            return new BluetoothDeviceInfo(new InTheHand.Net.BluetoothAddress(
-                UInt64.Parse(addr, System.Globalization.NumberStyles.HexNumber,System.Globalization.CultureInfo.CurrentCulture.NumberFormat)));
+            if (!UInt64.TryParse(addr, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture.NumberFormat, out var address))
+                return null;
+            return new BluetoothDeviceInfo(new InTheHand.Net.BluetoothAddress(address));
         }
 
         /// <summary>
@@ -628,6 +630,8 @@ namespace SmartEmgLib._SmEmg
             Status = StatusE.InConnection;
             _successfulConnections.Reset();
             _failedConnection.Reset();
+            _barrierConnect.SetMax(SmEmgList.Count);
+            _barrierConnect.Reset();
 
             var msg = "Connection...";
             AnotarLogger.Debug($"{msg}");
@@ -644,8 +648,8 @@ namespace SmartEmgLib._SmEmg
         {
             // The connect phase counts as complete only when every sensor in SmEmgList has
             // reported once, either through EmgOnConnected or EmgOnEvtConnectionError. Whichever
-            // report arrives last runs the block below.
-            if (_successfulConnections.Getcount() + _failedConnection.Getcount() == SmEmgList.Count)
+            // report arrives last runs the block below, once.
+            if (_barrierConnect.SetAndTest())
             {
                 string msg;
                 msg = $"All device Connected";
@@ -744,7 +748,8 @@ namespace SmartEmgLib._SmEmg
         public bool[] SyncAll_Sync(int syncIters = 10, double maxDelta_ms = 1.5,
                                    SmEmg.SyncDelayAlgE alg = SmEmg.SyncDelayAlgE.LastValue)
         {
-            if (CanSync)
+            // Besides a sync on its own, this is the sync that a start makes in SyncOnStart mode.
+            if (CanSync || InStarting && SyncMode == SyncModeE.SyncOnStart)
             {
                 Status = StatusE.InSyncing;
                 var msg = $"Sync [iters:{syncIters}, maxDelay:{maxDelta_ms:F3}, alg:{alg} ]...";
@@ -760,6 +765,7 @@ namespace SmartEmgLib._SmEmg
                         successfulSync.Add(emg.SyncTimer(syncIters, maxDelta_ms, alg));
                         msg = $"{i}) SYNC emg:{emg.Id} DONE";
                         AnotarLogger.Debug($"{msg}");
+                        i++;
                     }
                 }
                 //eVENT
@@ -801,7 +807,10 @@ namespace SmartEmgLib._SmEmg
             // In SyncOnStart mode the clocks are synced here, as part of starting, instead of
             // through a separate SyncAll_Sync call.
             if (SyncMode == SyncModeE.SyncOnStart)
+            {
                 SyncAll_Sync(syncIters, maxDelta_ms, alg);
+                Status = StatusE.InStarting;
+            }
 
             //Reiniciar Barrearas
             SmEmg.EnablePacketEvents = false;
@@ -1337,7 +1346,7 @@ namespace SmartEmgLib._SmEmg
                     if (channels[i][j].Time_us >= maxT)
                         break;
 
-                    indexes[i] = j;
+                    indexes[i] = j + 1;
                 }
             }
 

@@ -149,7 +149,9 @@ namespace SmartEmgLib._SmEmg
                 {
                     SmEmgFrame[] frames = item.GetQueueFrames();
                     SmEmgSyncFrame[] synFrames = PushValue(frames);
-                    if (synFrames != null)
+                    // In Events mode PushValue has raised them already, and with events off
+                    // nothing would take them from the buffer.
+                    if (synFrames != null && EnableSyncFrameEvt && _dataOutMode != DataModeE.Events)
                     {
                         bufferSyncFrames.AddRange(synFrames);
                     }
@@ -279,8 +281,8 @@ namespace SmartEmgLib._SmEmg
 
                         if (EnableSyncFrameEvt)
                         {
-                            // In Events mode frames are raised right here as they are built,
-                            // besides the batched raise done by Loop.
+                            // In Events mode frames are raised right here as they are built;
+                            // Loop does not raise them again.
                             if (_dataOutMode == DataModeE.Events)
                             {
                                 OnNewSyncFramesReceived(syncFrames);
@@ -519,12 +521,12 @@ namespace SmartEmgLib._SmEmg
 
                         }
                     }
+                    bool jump = false;
                     for (int i = 0; i < TotalNumStreams; i++)
                     {
                         if (_streamBuffers[i].Count > 0)
                         {
                             int j = 0;
-                            bool jump = false;
                             // j stops at the match, or at the end of the buffer if no frame
                             // matches.
                             for (int c = _streamBuffers[i].Count; j < c; j++)
@@ -551,19 +553,18 @@ namespace SmartEmgLib._SmEmg
                                 // NOTE possible optimization changing .net version and using "TakeWhile" method
                                 _streamBuffers[i].RemoveAt(0);
                             }
-                            if (jump)
-                            {
-
-                                _master_FrameId = -1;
-                            }
-
                         }
+                    }
+                    // Cleared only after every stream was trimmed to the same candidate.
+                    if (jump)
+                    {
+                        _master_FrameId = -1;
                     }
                 }
                 if (_master_FrameId > -1)
                 {
                     // Sync is declared only when every buffer now starts exactly at the master id.
-                    if (all && _streamBuffers.All(stream => stream.First().FrameId == _master_FrameId))
+                    if (all && _streamBuffers.All(stream => stream.FirstOrDefault()?.FrameId == _master_FrameId))
                     {
                         // found common frame, grid orientation = common frame
                         _fillGrid();
@@ -618,7 +619,8 @@ namespace SmartEmgLib._SmEmg
         /// </summary>
         public void StartSaveStream()
         {
-            _savedData.Clear();
+            lock (_savedDataLock)
+                _savedData.Clear();
             _saveStream = true;
         }
         public void StopSaveStream()

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using SmartEmgLib._SmEmg;
@@ -94,6 +95,27 @@ namespace SmartEmgLib.Tests
             Assert.Equal(2, decoder.GlobalErrorsCount);
             // A bad frame drops the stamp before it, so the next frame only opens a new interval.
             Assert.Equal(new double[] { 7 }, samples[0].Select(s => s.Sample));
+
+            // A frame cut short loses only itself: the head that cuts it starts the next frame.
+            decoder = Decoder(1, 1);
+            samples = Decode(decoder, Frame(100, 5).Concat(Frame(120, 6).Take(3)).Concat(Frame(140, 7)).Concat(Frame(160, 8)).Concat(Frame(180, 9)).ToArray());
+
+            Assert.Equal(1, decoder.GlobalErrorsCount);
+            Assert.Equal(new double[] { 7, 8 }, samples[0].Select(s => s.Sample));
+        }
+
+        [Fact]
+        public void ZeroSamplingFrequency_FailsTheConstruction()
+        {
+            var timer = new MicroSecondsTimer();
+            Assert.Throws<DivideByZeroException>(() => new SmEmgDecoder(1, 1, 0, new[] { 0 }, ref timer, 0, 50, false, false, -1));
+        }
+
+        [Fact]
+        public void Frame_WithoutSamples_StillPrints()
+        {
+            Assert.Contains("EMG3", new SmEmgFrame(3).ToString());
+            Assert.Contains("EMG4", new SmEmgFrame(4, new[] { new SmEmgFrameStream(0) }).ToString());
         }
 
         [Fact]

@@ -30,5 +30,19 @@ namespace SmartEmgLib.Tests
             Assert.Equal(new double[] { 14, 114 }, frames[3].Samples);
             Assert.Equal(frames, orchestrator.GetQueueFrames(false, SmEmg.AmpGainE.HighGain));
         }
+
+        [Fact]
+        public void AStreamThatEndsBeforeAnotherBegins_WaitsForTheCommonFrame()
+        {
+            var orchestrator = new SmFrameOrchestrator(2, DataModeE.Queue, 30, 500);
+
+            Assert.Null(orchestrator.PushValue(Samples(0, 10, 11)));
+            Assert.Null(orchestrator.PushValue(Samples(1, 20, 21)));
+            Assert.False(orchestrator.IsSynced);
+            Assert.Null(orchestrator.PushValue(Samples(0, 20, 21)));
+
+            Assert.True(orchestrator.IsSynced);
+            Assert.Equal(new[] { 20, 21, 22 }, orchestrator.PushValue(Samples(0, 22)).Concat(orchestrator.PushValue(Samples(1, 22))).Select(f => f.FrameId));
+        }
     }
 }

@@ -102,10 +102,11 @@ namespace SmartEmgLib.Tests
         [Fact]
         public void CheckOnlineSync_Instance_ReadsTheBatteryOfASensorInRange()
         {
-            var result = Manager.CheckOnlineSync_Instance(new[] { SensorA, OutOfRange });
+            var result = Manager.CheckOnlineSync_Instance(new[] { SensorA, OutOfRange, "not an address" });
 
             Assert.Equal(new[] { 1, 87 }, result[0]);
             Assert.Equal(new[] { -1, -1 }, result[1]);
+            Assert.Equal(new[] { -2, -1 }, result[2]);
             Assert.Equal(StatusE.UpdateDone, Manager.Status);
         }
 
@@ -157,10 +158,12 @@ namespace SmartEmgLib.Tests
             Assert.All(Frames(true).SelectMany(f => f.Samples), v => Assert.InRange(v, 0, max_mV));
         }
 
-        [Fact]
-        public async Task EventsMode_RaisesSyncFrames()
+        [Theory]
+        [InlineData(DataModeE.Events)]
+        [InlineData(DataModeE.Queue)]
+        public async Task EventsMode_RaisesEachSyncFrameOnce(DataModeE mcuMode)
         {
-            Manager.McuMode = DataModeE.Events;
+            Manager.McuMode = mcuMode;
             Manager.OrchestratorMode = DataModeE.Events;
             var frames = new List<SmEmgSyncFrame>();
             Manager.EvtEmgManager_Started += m => m.Orchestrator.EvtNewSyncFramesReceived += (f, stat) =>
@@ -173,7 +176,38 @@ namespace SmartEmgLib.Tests
 
             WaitFor(() => { lock (frames) return frames.Count > 100; });
             lock (frames)
+            {
                 Assert.All(frames, f => Assert.Equal(4, f.Samples.Length));
+                Assert.Equal(frames.Count, frames.Select(f => f.FrameId).Distinct().Count());
+            }
+        }
+
+        [Fact]
+        public async Task SyncFrameEvents_SwitchedOffAndOn_RaiseNoBacklog()
+        {
+            await Start(new[] { SensorA });
+            var batches = new List<int>();
+            Manager.Orchestrator.EnableSyncFrameEvt = false;
+            Manager.Orchestrator.EvtNewSyncFramesReceived += (f, stat) => { lock (batches) batches.Add(f.Length); };
+            Thread.Sleep(1000);
+
+            Manager.Orchestrator.EnableSyncFrameEvt = true;
+
+            WaitFor(() => { lock (batches) return batches.Count >= 3; });
+            lock (batches)
+                Assert.All(batches, n => Assert.InRange(n, 1, 100));
+        }
+
+        [Fact]
+        public async Task SyncOnStart_SyncsTheClocksWhileStarting()
+        {
+            Manager.SyncMode = SyncModeE.SyncOnStart;
+            await Connect(SensorA);
+
+            await Manager.StartAllEmg(SmEmg.AmpGainE.HighGain);
+
+            WaitFor(() => Manager.Started);
+            Assert.Equal(SmEmg.SyncStatusE.Sync, Manager.SmEmgList[0].SyncStatus);
         }
 
         [Fact]
@@ -215,6 +249,31 @@ namespace SmartEmgLib.Tests
             WaitFor(() => Manager.Stopped);
             Assert.All(Manager.SmEmgList, emg => Assert.False(emg.Started));
             Assert.Equal(0, Manager.NumStarted);
+        }
+
+        [Fact]
+        public async Task Disconnect_WhileStarted_StopsTheSensor()
+        {
+            await Start(new[] { SensorA });
+            var emg = Manager.SmEmgList[0];
+
+            emg.Disconnect();
+
+            WaitFor(() => Manager.Stopped);
+            Assert.False(emg.Started);
+        }
+
+        [Fact]
+        public async Task CommandsOnAClosedLink_FailWithoutHoldingTheChannel()
+        {
+            await Connect(SensorA);
+            var emg = Manager.SmEmgList[0];
+            emg.Disconnect();
+
+            Assert.Throws<ObjectDisposedException>(() => emg.GetSerialAndProducId());
+            Assert.Throws<ObjectDisposedException>(() => emg.WriteSerialAndProducId(30002));
+            Assert.Throws<ObjectDisposedException>(() => emg.SyncTimer(1, 1.5, SmEmg.SyncDelayAlgE.LastValue));
+            Assert.True(Task.Run(() => emg.ChangeGain(SmEmg.AmpGainE.LowGain)).Wait(3000), "the channel is free");
         }
 
         [Fact]
@@ -333,7 +392,9 @@ namespace SmartEmgLib.Tests
             await Start(new[] { SensorA });
             var emg = Manager.SmEmgList[0];
             emg.StartSaveStream();
-            Thread.Sleep(500);
+            var recording = Stopwatch.StartNew();
+            while (recording.ElapsedMilliseconds < 500)
+                emg.GetSavedData(); // while frames are being kept
             emg.StopSaveStream();
             var path = Path.Combine(NewFolder(), "emg0.rec");
             File.WriteAllBytes(path, new byte[1 << 20]);
