@@ -1213,27 +1213,33 @@ namespace SmartEmgLib._SmEmg
                     if (_lockTaken == true)
                     {
                         var couldAck = false;
-                        // While sampling, the battery request is only sent. The reply arrives
-                        // inside the data stream and is not read here, so no status is raised.
-                        if (Started)
+                        try
                         {
-                            AskBattery_ASync();
-                        }
-                        else
-                        {
-                            int b;
-                            if (AskBattery_Sync(out b))
+                            // While sampling, the battery request is only sent. The reply arrives
+                            // inside the data stream and is not read here, so no status is raised.
+                            if (Started)
                             {
-                                Battery = b;
-                                couldAck = true;
+                                AskBattery_ASync();
                             }
                             else
                             {
-                                var msg2 = "Error on battery status";
-                                AnotarLogger.Trace(Empty + msg2);
+                                int b;
+                                if (AskBattery_Sync(out b))
+                                {
+                                    Battery = b;
+                                    couldAck = true;
+                                }
+                                else
+                                {
+                                    var msg2 = "Error on battery status";
+                                    AnotarLogger.Trace(Empty + msg2);
+                                }
                             }
                         }
-                        Monitor.Exit(_channelBusy);
+                        finally
+                        {
+                            Monitor.Exit(_channelBusy);
+                        }
 
                         //notify status
                         if (couldAck == true)

@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using InTheHand.Net;
 using InTheHand.Net.Sockets;
 using SmartEmgLib._SmEmg;
@@ -24,6 +26,14 @@ namespace SmartEmgLib.Tests
             public override void Write(byte[] buffer, int offset, int count) { }
         }
 
+        /// <summary>
+        /// A link that has failed: it takes no timeout, as a closed socket.
+        /// </summary>
+        class FailedLink : ClosingLink
+        {
+            public override int ReadTimeout { set => throw new ObjectDisposedException("link"); }
+        }
+
         static SmEmg Emg(Stream link)
         {
             var emg = new SmEmg(new BluetoothDeviceInfo(new BluetoothAddress(0x0CB815A3E1F2)));
@@ -38,6 +48,17 @@ namespace SmartEmgLib.Tests
 
             Assert.Equal(new uint[2], Emg(new ClosingLink(battery)).GetSerialAndProducId());
             Assert.Equal(new uint[2], Emg(new ClosingLink(battery)).WriteSerialAndProducId(30001));
+        }
+
+        [Fact]
+        public void CommandsOnAFailedLink_FailWithoutHoldingTheChannel()
+        {
+            var emg = Emg(new FailedLink());
+
+            Assert.Throws<ObjectDisposedException>(() => emg.GetSerialAndProducId());
+            Assert.Throws<ObjectDisposedException>(() => emg.WriteSerialAndProducId(30002));
+            Assert.Throws<ObjectDisposedException>(() => emg.SyncTimer(1, 1.5, SmEmg.SyncDelayAlgE.LastValue));
+            Assert.True(Task.Run(() => emg.ChangeGain(SmEmg.AmpGainE.LowGain)).Wait(3000), "the channel is free");
         }
 
         [Fact]

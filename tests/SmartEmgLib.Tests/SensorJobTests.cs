@@ -264,19 +264,6 @@ namespace SmartEmgLib.Tests
         }
 
         [Fact]
-        public async Task CommandsOnAClosedLink_FailWithoutHoldingTheChannel()
-        {
-            await Connect(SensorA);
-            var emg = Manager.SmEmgList[0];
-            emg.Disconnect();
-
-            Assert.Throws<ObjectDisposedException>(() => emg.GetSerialAndProducId());
-            Assert.Throws<ObjectDisposedException>(() => emg.WriteSerialAndProducId(30002));
-            Assert.Throws<ObjectDisposedException>(() => emg.SyncTimer(1, 1.5, SmEmg.SyncDelayAlgE.LastValue));
-            Assert.True(Task.Run(() => emg.ChangeGain(SmEmg.AmpGainE.LowGain)).Wait(3000), "the channel is free");
-        }
-
-        [Fact]
         public async Task DisconnectSync_ClosesEveryLink()
         {
             await Connect(SensorA, SensorB);
