@@ -108,8 +108,7 @@ namespace SmartEmgLib._SmEmg
             _started = true;
             _isStarting = false;
             EvtStarted?.Invoke(this);
-            var msg = "OnStarted";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("OnStarted");
         }
 
         private void OnFirstByte()
@@ -244,7 +243,7 @@ namespace SmartEmgLib._SmEmg
         private static int _globalStreamUID;
 
         //thread counter
-        private static int _thredUID;
+        private static int _threadUID;
 
         private BluetoothClient _bclient;
 
@@ -252,7 +251,7 @@ namespace SmartEmgLib._SmEmg
         private bool _started;
         private bool _isStarting;
         private bool _alive;
-        private bool _firtByteArrived;
+        private bool _firstByteArrived;
 
         private AmpGainE _ampGainToSet = AmpGainE.HighGain;
         private byte _lastDemoValue = 0;
@@ -337,7 +336,7 @@ namespace SmartEmgLib._SmEmg
         {
             try
             {
-                var msg = Empty;
+                string msg;
                 if (timer_us != 0)
                 {
                     msg = "----SYNC ";
@@ -372,7 +371,7 @@ namespace SmartEmgLib._SmEmg
                 // over the whole buffer, placeholder included, and then written into that slot.
                 buff[buff.Length - 1] = SmEmgDecoder.CrcMod128(ref buff);
                 msg = $"{msg}  [timer: {timer_100us} ({Join(",", buff)})]";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace(msg);
                 SendCmd(buff);
             }
             catch (Exception e)
@@ -395,7 +394,7 @@ namespace SmartEmgLib._SmEmg
                 // as 50. Values of 2560 Hz or more wrap around.
                 byte freq = (byte)(frequency / 10); //frequency in 10 HZ mutiples
 
-                byte frameLen = (byte)numberOfSamplesForFrame;
+                byte frameLen = numberOfSamplesForFrame;
                 // The channel code is 0, 1 or 2 for CH0, CH1 or both, and 3 to 5 for the same
                 // choices in demo mode.
                 byte dc = 0x02;
@@ -450,9 +449,7 @@ namespace SmartEmgLib._SmEmg
 
         private void CmdStop(bool force = false)
         {
-            var msg =
-                $"Stopping EMG{Id}...    [ -istarting:{_isStarting}, Started:{Started}, force:{force}]";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace($"Stopping EMG{Id}...    [ -istarting:{_isStarting}, Started:{Started}, force:{force}]");
             // The stop command is sent only when sampling is fully started and not still starting,
             // unless force is set.
             if ((!_isStarting & Started) || force)
@@ -461,13 +458,11 @@ namespace SmartEmgLib._SmEmg
                 SendCmd(cmd);
                 // Clearing Started is what ends the acquisition loop in StartAsync.
                 Started = false;
-                msg = $"Stopped EMG{Id}.";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace($"Stopped EMG{Id}.");
             }
             else
             {
-                msg = "Can't Stop!!   ((!_isStarting & Started) | force) = false ";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace("Can't Stop!!   ((!_isStarting & Started) | force) = false ");
             }
         }
 
@@ -477,10 +472,8 @@ namespace SmartEmgLib._SmEmg
             byte val = (byte)amp;
             var buff = new byte[] { cmd, val, 0x00 };
             buff[buff.Length - 1] = SmEmgDecoder.CrcMod128(ref buff);
-            var msg = "Set Gain";
-            AnotarLogger.Trace(Empty + msg);
-            msg = SmartEmgLib.Utils.DebugEx.Dbg(buff);
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("Set Gain");
+            AnotarLogger.Trace(DebugEx.Dbg(buff));
             SendCmd(buff);
             Gain = amp;
         }
@@ -489,8 +482,7 @@ namespace SmartEmgLib._SmEmg
         {
             byte cmd = 0x46;
             var buff = new[] { cmd };
-            var msg = "Blink";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("Blink");
             SendCmd(buff);
         }
 
@@ -498,8 +490,7 @@ namespace SmartEmgLib._SmEmg
         {
             byte cmd = 0x52;
             var buff = new byte[] { cmd };
-            var msg = "read Serial";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("read Serial");
             SendCmd(buff);
         }
 
@@ -512,8 +503,7 @@ namespace SmartEmgLib._SmEmg
             byte cmd = 0x4D;
             var buff = new[] { cmd, pid_bytes[0], pid_bytes[1], serial_bytes[0], serial_bytes[1], serial_bytes[2], serial_bytes[3], (byte)0x00 };
             buff[buff.Length - 1] = SmEmgDecoder.CrcMod128(ref buff);
-            var msg = "read Serial";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("read Serial");
             SendCmd(buff);
             // This wait gives the device time before the serial is read back.
             Thread.Sleep(1000);
@@ -539,19 +529,16 @@ namespace SmartEmgLib._SmEmg
             // all little-endian. On failure both values come back as zero.
             if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen || response[0] == 131))
             {
-                var msg = $"Serial Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
-                    $"byteReaded:{response.Length}/{cmdLen}";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace($"Serial Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
+                    $"byteReaded:{response.Length}/{cmdLen}");
                 return new uint[2];
             }
             else
             {
                 ProductId = (BitConverter.ToUInt16(new[] { response[1], response[2] }, 0));
                 Serial = (BitConverter.ToUInt32(new[] { response[3], response[4], response[5], response[6] }, 0));
-                var msg = $"ProductId {ProductId} [{PRODUCT_ID}]";
-                AnotarLogger.Trace(Empty + msg);
-                msg = $"Serial {Serial}";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace($"ProductId {ProductId} [{PRODUCT_ID}]");
+                AnotarLogger.Trace($"Serial {Serial}");
                 return new uint[2] { ProductId, Serial };
             }
         }
@@ -578,19 +565,16 @@ namespace SmartEmgLib._SmEmg
                 }
                 if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen || response[0] == 130))
                 {
-                    var msg = $"Serial Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
-                        $"byteReaded:{response.Length}/{cmdLen}";
-                    AnotarLogger.Trace(Empty + msg);
+                    AnotarLogger.Trace($"Serial Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
+                        $"byteReaded:{response.Length}/{cmdLen}");
                     return new uint[2];
                 }
                 else
                 {
                     var productId = (BitConverter.ToUInt16(new[] { response[1], response[2] }, 0));
                     var readSerial = (BitConverter.ToUInt32(new[] { response[3], response[4], response[5], response[6] }, 0));
-                    var msg = $"ProductId {productId} [{PRODUCT_ID}]";
-                    AnotarLogger.Trace(Empty + msg);
-                    msg = $"Serial {readSerial} [{serial} ]";
-                    AnotarLogger.Trace(Empty + msg);
+                    AnotarLogger.Trace($"ProductId {productId} [{PRODUCT_ID}]");
+                    AnotarLogger.Trace($"Serial {readSerial} [{serial} ]");
                     return new uint[2] { productId, readSerial };
                 }
             }
@@ -708,8 +692,7 @@ namespace SmartEmgLib._SmEmg
             // When syncIters runs out without success, the method still returns true and
             // SyncStatus keeps its previous value. Callers need to check SyncStatus, not the
             // return value.
-            var msg = "OnSyncFinished";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("OnSyncFinished");
             OnSyncFinished(syncList.ToArray());
             return true;
         }
@@ -736,9 +719,8 @@ namespace SmartEmgLib._SmEmg
                 double t_mcu_comp = 0;
                 if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen))
                 {
-                    var msg2 = $"Sync Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
-                        $"byteReaded:{response.Length}/{cmdLen}";
-                    AnotarLogger.Trace(Empty + msg2);
+                    AnotarLogger.Trace($"Sync Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
+                        $"byteReaded:{response.Length}/{cmdLen}");
                     valid = false;
                 }
                 else
@@ -767,7 +749,7 @@ namespace SmartEmgLib._SmEmg
         {
             // The first sync asks for the MCU timer to be set 100,000,000 us past the host timer.
             // Its channel delay seeds the compensation list used by the later iterations.
-            return _sendSyncAndResponse((long)100000000, cmdLen);
+            return _sendSyncAndResponse(100000000, cmdLen);
         }
 
         private long GetMainTimerLong_us()
@@ -809,18 +791,17 @@ namespace SmartEmgLib._SmEmg
             bool valid = true;
             if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen))
             {
-                var msg = $"Sync Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
-                    $"byteReaded:{response.Length}/{cmdLen}";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace($"Sync Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
+                    $"byteReaded:{response.Length}/{cmdLen}");
                 SyncStatus = SyncStatusE.SyncError;
                 valid = false;
             }
 
-            var rt = new SyncResponse(valid, ((double)tDelta / 2), channelCompensation_us);
+            var rt = new SyncResponse(valid, tDelta / 2, channelCompensation_us);
             return rt;
         }
 
-        private void _updateNOfCahnnels(ChannelsE ch)
+        private void _updateNOfChannels(ChannelsE ch)
         {
             _n_channels = MAX_CHANNELS;
             switch (ch)
@@ -847,43 +828,36 @@ namespace SmartEmgLib._SmEmg
                 _alive = true;
                 _isStarting = true;
                 bool dbg = false;
-                var uid = _thredUID++;
+                var uid = _threadUID++;
                 var tid = $"*t{uid}* ";
                 _disconnectInThread = false;
 
                 Task.Run(() =>
                 {
-                    string msg;
                     try
                     {
-                        msg = tid + "Starting...";
-                        AnotarLogger.Trace(Empty + msg);
+                        AnotarLogger.Trace(tid + "Starting...");
                         int n;
                         NumberOfSamplesForFrame = numberOfSamplesForFrame;
                         SampleFrequency = sampleFrequency;
-                        _updateNOfCahnnels(ch);
+                        _updateNOfChannels(ch);
 
                         StreamId = streamId;
                         // Calib gets one zero slot per active channel until calibration finishes.
                         Calib = new double[_n_channels];
 
-                        _firtByteArrived = false;
+                        _firstByteArrived = false;
 
-                        msg = tid + "Creating Decoder...";
-                        AnotarLogger.Trace(Empty + msg);
+                        AnotarLogger.Trace(tid + "Creating Decoder...");
                         _decoder = new SmEmgDecoder(NumberOfSamplesForFrame, _n_channels, Id, StreamId,
                             ref _mainTimer, sampleFrequency, filterCutoff, filterEnabled, demo, Battery);
-                        msg = tid + "Decoder created.";
-                        AnotarLogger.Trace(Empty + msg);
-                        msg = tid + "Creating calib....";
-                        AnotarLogger.Trace(Empty + msg);
+                        AnotarLogger.Trace(tid + "Decoder created.");
+                        AnotarLogger.Trace(tid + "Creating calib....");
                         _calib = new SmEmgCalib(_mainTimer, _n_channels);
 
-                        msg = tid + "Calib created.";
-                        AnotarLogger.Trace(Empty + msg);
+                        AnotarLogger.Trace(tid + "Calib created.");
 
-                        msg = tid + "CMD START.";
-                        AnotarLogger.Trace(Empty + msg);
+                        AnotarLogger.Trace(tid + "CMD START.");
                         Monitor.Enter(_channelBusy);
                         // The lock is held only for the write. Incoming data is read outside the
                         // lock.
@@ -970,8 +944,7 @@ namespace SmartEmgLib._SmEmg
                             catch (System.IO.IOException)
                             {
                                 var tHard = 2;
-                                msg = $"{tid} IOException Main thread [readTimeout]   errCout{errCount}/{tHard}";
-                                AnotarLogger.Trace(Empty + msg, dbg);
+                                AnotarLogger.Trace($"{tid} IOException Main thread [readTimeout]   errCout{errCount}/{tHard}", dbg);
                                 // Sampling stops only after more than tHard consecutive read
                                 // timeouts. errCount is incremented after the check, so the fourth
                                 // timeout is the one that stops the loop. Any successful read
@@ -979,9 +952,7 @@ namespace SmartEmgLib._SmEmg
                                 if (errCount > tHard)
                                 {
                                     Started = false;
-                                    msg = ">>>Started = false";
-
-                                    AnotarLogger.Trace(Empty + msg, dbg);
+                                    AnotarLogger.Trace(">>>Started = false", dbg);
                                 }
                                 errCount++;
                                 OnDataTimeout();
@@ -991,8 +962,7 @@ namespace SmartEmgLib._SmEmg
                         // Bytes still in flight after the stop are drained so that the next
                         // command reply is not mixed with data frames.
                         _readerH.ActiveFlush(ref _stream, 1000, false, true);
-                        msg = $"{tid} OnStopped()";
-                        AnotarLogger.Trace(Empty + msg, dbg);
+                        AnotarLogger.Trace($"{tid} OnStopped()", dbg);
                         OnStopped();
 
                         // Disconnecting is deferred to this loop when requested, so the stream is
@@ -1005,8 +975,7 @@ namespace SmartEmgLib._SmEmg
                     }
                     catch (SocketException e)
                     {
-                        msg = "Stream Error";
-                        AnotarLogger.Trace(Empty + msg, dbg);
+                        AnotarLogger.Trace("Stream Error", dbg);
                         OnStreamError(e);
                     }
                     catch (ObjectDisposedException)
@@ -1015,12 +984,11 @@ namespace SmartEmgLib._SmEmg
                         OnStopped();
                     }
 
-                    msg = tid + " Last Instruction";
-                    AnotarLogger.Trace(Empty + msg, dbg);
+                    AnotarLogger.Trace(tid + " Last Instruction", dbg);
                     _alive = false;
                 });
 
-                AnotarLogger.Trace(Empty + tid + " ThreadExited", dbg);
+                AnotarLogger.Trace(tid + " ThreadExited", dbg);
             }
             catch (Exception e)
             {
@@ -1033,7 +1001,7 @@ namespace SmartEmgLib._SmEmg
 
         private void _firstByteTest()
         {
-            if (!_firtByteArrived)
+            if (!_firstByteArrived)
             {
                 // The main timer is started on the first data byte, so that timestamps begin when
                 // the data arrives.
@@ -1043,7 +1011,7 @@ namespace SmartEmgLib._SmEmg
                 // example, 500 Hz gives 10 ms, which becomes 500; 5 Hz gives 1,000 ms.
                 var timeout = (int)((5 / ((double)SampleFrequency)) * 1000);
                 _stream.ReadTimeout = timeout < 500 ? 500 : timeout;
-                _firtByteArrived = true;
+                _firstByteArrived = true;
                 OnFirstByte();
             }
         }
@@ -1074,11 +1042,9 @@ namespace SmartEmgLib._SmEmg
                 }
                 catch (SocketException e)
                 {
-                    var msg = e.Message;
-                    AnotarLogger.Error(Empty + msg);
+                    AnotarLogger.Error(e.Message);
 
-                    msg = e.StackTrace;
-                    AnotarLogger.Error(Empty + msg);
+                    AnotarLogger.Error(e.StackTrace);
                     _bclient.Dispose();
                     Connected = false;
                     ConnectionError = true;
@@ -1098,8 +1064,7 @@ namespace SmartEmgLib._SmEmg
             Connected = false;
             ConnectionError = false;
             _lowPriorityThread?.Abort();
-            var msg = "Disconnected!";
-            AnotarLogger.Trace(Empty + msg);
+            AnotarLogger.Trace("Disconnected!");
             OnConnectionClosed();
         }
 
@@ -1117,12 +1082,12 @@ namespace SmartEmgLib._SmEmg
             _disconnectInThread = disconnectInThread;
             CmdStop(force: true);
             Monitor.Exit(_channelBusy);
-            var thread1 = _mainTimer.Elapsed.TotalMilliseconds;
-            var thread2 = _mainTimer.Elapsed.TotalMilliseconds - thread1;
+            var start_ms = _mainTimer.Elapsed.TotalMilliseconds;
+            var elapsed_ms = _mainTimer.Elapsed.TotalMilliseconds - start_ms;
             // This spins for up to 1500 ms until the acquisition task has exited.
-            while (_alive && thread2 < 1500)
+            while (_alive && elapsed_ms < 1500)
             {
-                thread2 = _mainTimer.Elapsed.TotalMilliseconds - thread1;
+                elapsed_ms = _mainTimer.Elapsed.TotalMilliseconds - start_ms;
             }
         }
 
@@ -1200,10 +1165,10 @@ namespace SmartEmgLib._SmEmg
         {
             try
             {
-                var thTimer = 500;
+                var sleep_ms = 500;
                 // The loop polls every 5 s, in 500 ms sleeps so that a disconnect ends the wait
                 // sooner.
-                var q = 5000 / thTimer;
+                var sleeps = 5000 / sleep_ms;
                 while (Connected)
                 {
                     _lockTaken = false;
@@ -1231,8 +1196,7 @@ namespace SmartEmgLib._SmEmg
                                 }
                                 else
                                 {
-                                    var msg2 = "Error on battery status";
-                                    AnotarLogger.Trace(Empty + msg2);
+                                    AnotarLogger.Trace("Error on battery status");
                                 }
                             }
                         }
@@ -1250,14 +1214,13 @@ namespace SmartEmgLib._SmEmg
                     }
                     else
                     {
-                        var msg = "Monitor already taken.";
-                        AnotarLogger.Trace(Empty + msg);
+                        AnotarLogger.Trace("Monitor already taken.");
                     }
-                    for (var i = 0; i < q; i++)
+                    for (var i = 0; i < sleeps; i++)
                     {
                         if (Connected)
                         {
-                            Thread.Sleep(thTimer);
+                            Thread.Sleep(sleep_ms);
                         }
                     }
                 }
@@ -1285,20 +1248,18 @@ namespace SmartEmgLib._SmEmg
             var response = _readerH.ReadUntil(ref _stream, cmdLen, 600);
             if (!SmEmgDecoder.ValidateCrcMod128(response) || (response.Length < cmdLen))
             {
-                var msg = $"Battery Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
-                $"byteReaded:{response.Length}/{cmdLen}";
-                AnotarLogger.Trace(Empty + msg);
+                AnotarLogger.Trace($"Battery Error | validation:{SmEmgDecoder.ValidateCrcMod128(response)} " +
+                $"byteReaded:{response.Length}/{cmdLen}");
                 return false;
             }
             // Byte 1 of the 3-byte reply is the charge, capped at 100.
-            ushort _o = response[1];
-            if (_o > 100)
+            ushort charge = response[1];
+            if (charge > 100)
             {
-                _o = 100;
+                charge = 100;
             }
-            var o = Convert.ToInt32(_o);
-            Battery = Convert.ToInt32(_o);
-            battery = o;
+            Battery = charge;
+            battery = charge;
             return true;
         }
 

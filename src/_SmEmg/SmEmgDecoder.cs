@@ -118,34 +118,29 @@ namespace SmartEmgLib._SmEmg
                     _initNewStreams();
                     _clc.EnableDebug = false;
                     Battery = battery;
-                    var m = $"Creating array of filters...";
-                    AnotarLogger.Debug($"{m}");
-                    m = $"Creating filters...";
-                    AnotarLogger.Debug($"{m}");
-                    CreteFilters(filterCutoff);
+                    AnotarLogger.Debug("Creating array of filters...");
+                    AnotarLogger.Debug("Creating filters...");
+                    CreateFilters(filterCutoff);
                     EnableFilter = filterEnabled;
-                    m = $"Filters created";
-                    AnotarLogger.Debug($"{m}");
+                    AnotarLogger.Debug("Filters created");
 
                 }
-                catch (Exception __ex)
+                catch (Exception ex)
                 {
-                    var m = __ex.Message;
-                    var x = __ex;
-                    AnotarLogger.ErrorException($"{m}", x);
+                    AnotarLogger.ErrorException(ex.Message, ex);
                     throw;
                 }
             }
-            catch (Exception __ex)
+            catch (Exception ex)
             {
                 var m = String.Format("Exception occurred in 'Void .ctor(Int32, Int32, Int32, Int32[], MicroSecondsTimer&, Int32, Double, Boolean, Boolean, Int32)'.  numberOfSamples '{0}' channels '{1}' emgId '{2}' streamUid '{3}' timer '{4}' samplingFrequency '{5}' filterCutoff '{6}' filterEnabled '{7}' demo '{8}' battery '{9}'", numberOfSamples, channels, emgId, streamUid, timer, samplingFrequency, filterCutoff, filterEnabled, demo, battery);
-                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException($"{m}", __ex);
+                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException(m, ex);
 
                 throw;
             }
         }
 
-        public void CreteFilters(double f_cutoff)
+        public void CreateFilters(double f_cutoff)
         {
             try
             {
@@ -155,10 +150,10 @@ namespace SmartEmgLib._SmEmg
                     _filters[ch] = IIRFilter.FirstOrder(f_cutoff, _samplingFrequency);
                 }
             }
-            catch (Exception __ex)
+            catch (Exception ex)
             {
-                var m = String.Format("Exception occurred in 'Void CreteFilters(Double)'.  f_cutoff '{0}'", f_cutoff);
-                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException($"{m}", __ex);
+                var m = String.Format("Exception occurred in 'Void CreateFilters(Double)'.  f_cutoff '{0}'", f_cutoff);
+                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException(m, ex);
 
                 throw;
             }
@@ -304,8 +299,7 @@ namespace SmartEmgLib._SmEmg
                             }
                             else
                             {
-                                var m = $"YOU SHOULD NOT BE HERE";
-                                AnotarLogger.Trace($"{m}");
+                                AnotarLogger.Trace("YOU SHOULD NOT BE HERE");
 
                             }
 
@@ -351,8 +345,7 @@ namespace SmartEmgLib._SmEmg
                             }
                             else
                             {
-                                var m = $"YOU SHOULD NOT BE HERE";
-                                AnotarLogger.Trace($"{m}");
+                                AnotarLogger.Trace("YOU SHOULD NOT BE HERE");
                             }
 
 
@@ -385,10 +378,10 @@ namespace SmartEmgLib._SmEmg
 
                 return null;
             }
-            catch (Exception __ex)
+            catch (Exception ex)
             {
                 var m = String.Format("Exception occurred in 'SmEmgFrameStream[] Decode(Byte[], Int32, Boolean)'.  buf '{0}' readed '{1}' returnValue '{2}'", buf, readed, returnValue);
-                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException($"{m}", __ex);
+                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException(m, ex);
 
                 throw;
             }
@@ -401,10 +394,10 @@ namespace SmartEmgLib._SmEmg
                 _dataStreamQueue.RemoveRange(0, _queueIdx);
                 _queueIdx = 0;
             }
-            catch (Exception __ex)
+            catch (Exception ex)
             {
                 var m = String.Format("Exception occurred in 'Void _cleanQueue()'. ");
-                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException($"{m}", __ex);
+                if (AnotarLogger.IsErrorEnabled) AnotarLogger.ErrorException(m, ex);
 
                 throw;
             }
@@ -421,9 +414,9 @@ namespace SmartEmgLib._SmEmg
         {
 
 
-            double _deltaTime = (0.1 * (_t2 - _t1));
+            double deltaTime = (0.1 * (_t2 - _t1));
 
-            double deltaTimeOfEachSample = _deltaTime / _numberOfSamples;
+            double deltaTimeOfEachSample = deltaTime / _numberOfSamples;
 
             for (int ch = 0; ch < _numberOfChannels; ch++)
             {
@@ -462,7 +455,7 @@ namespace SmartEmgLib._SmEmg
                         
                     }
 
-                    double calcDiffTime = _deltaTime * 1000;
+                    double calcDiffTime = deltaTime * 1000;
                     // Percent difference between the expected sample period and the measured one;
                     // a positive value means samples arrived faster than expected.
                     s.deviation_perc = ((_expectedTimePeriod_us - (calcDiffTime/_numberOfSamples))/_expectedTimePeriod_us)*100;
@@ -481,15 +474,14 @@ namespace SmartEmgLib._SmEmg
         {
             // Each sample slot holds 2 bytes per channel, and the samples are interleaved by
             // channel after the head.
-            int dataPosition = _numberOfChannels * 2;
+            int dataPosition = _numberOfChannels * SAMPLE_SIZE;
 
             for (int sampleNumber = 0; sampleNumber < (_numberOfSamples); sampleNumber++)
             {
                 for (int ch = 0; ch < (_numberOfChannels); ch++)
                 {
-                    var s_id = FRAME_HEAD_SIZE + sampleNumber * dataPosition + ch * 2;
-                    // FRAME_TAIL_SIZE is 1, so this is simply the byte after s_id.
-                    var s_id2 = s_id + FRAME_TAIL_SIZE;
+                    var s_id = FRAME_HEAD_SIZE + sampleNumber * dataPosition + ch * SAMPLE_SIZE;
+                    var s_id2 = s_id + 1;
 
                     short sample = Compose(_decodeBufferTmp, s_id, s_id2);
 
