@@ -14,7 +14,7 @@ namespace SmartEmgLib.Utils
             return Interlocked.Increment(ref this._counter);
         }
 
-        public long Getcount()
+        public long GetCount()
         {
             return Interlocked.Read(ref this._counter);
         }

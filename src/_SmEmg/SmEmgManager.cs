@@ -17,7 +17,7 @@ namespace SmartEmgLib._SmEmg
         public DataModeE OrchestratorMode = DataModeE.Queue;
         int _numStarted;
         public SmFrameOrchestrator Orchestrator;
-        private BluetoothDeviceInfo[] _searchedDeviciDeviceW;
+        private BluetoothDeviceInfo[] _searchedDevices;
         private int[][] _updatedStatus;
         private SmEmgSyncFrame[] _buffer;
         private static Logger AnotarLogger = LogManager.GetLogger("SmartEmgLib._SmEmg.SmEmgManager");
@@ -263,7 +263,7 @@ namespace SmartEmgLib._SmEmg
         /// <summary>
         /// CH0_1 carries two channels, and every other channel setting carries one.
         /// </summary>
-        public int NumChannels => Channels == SmEmg.ChannelsE.CH0_1 ? 2 : 1;
+        public int NumChannels => Channels == SmEmg.ChannelsE.CH0_1 ? SmEmg.MAX_CHANNELS : 1;
 
 
         public void DbgStatus()
@@ -407,13 +407,11 @@ namespace SmartEmgLib._SmEmg
 
             Status = StatusE.InSearch;
 
-            string msg;
             var devices = SmBluetoothCOM.Search();
 
             if (devices == null)
             {
-                msg = "Bluetooth:No devices FOUND  ";
-                AnotarLogger.Warn($"{msg}");
+                AnotarLogger.Warn("Bluetooth:No devices FOUND  ");
                 Status = StatusE.Disconnected;
                 return null;
             }
@@ -425,22 +423,20 @@ namespace SmartEmgLib._SmEmg
                 string auxName = dev.DeviceName;
                 if (auxName.ToLower().Contains(filter.ToLower()) || filter.Length == 0)
                 {
-                    msg = $"[X] Bluetooth: {auxName.PadRight(20)} -   Device FOUND  ";
-                    AnotarLogger.Info($"{msg}");
+                    AnotarLogger.Info($"[X] Bluetooth: {auxName.PadRight(20)} -   Device FOUND  ");
                     devicesW.Add(dev);
                 }
                 else
                 {
-                    msg = $"[ ] Bluetooth: {auxName.PadRight(20)} -";
-                    AnotarLogger.Info($"{msg}");
+                    AnotarLogger.Info($"[ ] Bluetooth: {auxName.PadRight(20)} -");
                 }
             }
 
             Status = StatusE.SearchDone;
 
-            _searchedDeviciDeviceW = devicesW.ToArray();
+            _searchedDevices = devicesW.ToArray();
 
-            return _searchedDeviciDeviceW;
+            return _searchedDevices;
         }
 
         /// <summary>
@@ -458,7 +454,7 @@ namespace SmartEmgLib._SmEmg
 
         public BluetoothDeviceInfo[] GetSearchedDevices()
         {
-            return _searchedDeviciDeviceW;
+            return _searchedDevices;
         }
 
         /// <summary>
@@ -468,7 +464,7 @@ namespace SmartEmgLib._SmEmg
         public int[][] CheckOnlineSync_Instance(string[] macAddresses)
         {
             Status = StatusE.InStatusUpdating;
-            var result = System.Threading.Tasks.Task.Run(async () =>
+            var result = Task.Run(async () =>
             {
                 return await CheckOnlineSync(macAddresses);
             }).Result;
@@ -496,26 +492,25 @@ namespace SmartEmgLib._SmEmg
         /// All probes run in parallel. The result rows keep the order of macAddresses, so row i
         /// belongs to address i.
         /// </summary>
-        private async static System.Threading.Tasks.Task<int[][]> CheckOnlineSync(string[] macAddresses)
+        private async static Task<int[][]> CheckOnlineSync(string[] macAddresses)
         {
-            var tasks = new List<System.Threading.Tasks.Task<int[]>>();
+            var tasks = new List<Task<int[]>>();
             for (int i = 0; i < macAddresses.Length; i++)
             {
-                var msg = "CheckOnline:" + macAddresses[i];
-                AnotarLogger.Debug($"{msg}");
+                AnotarLogger.Debug("CheckOnline:" + macAddresses[i]);
                 var ctask = CheckStatTask(macAddresses[i]);
                 tasks.Add(ctask);
             }
-            await System.Threading.Tasks.Task.WhenAll(tasks.ToArray());
+            await Task.WhenAll(tasks.ToArray());
 
-            var returnvlaue = new int[macAddresses.Length][];
+            var returnValue = new int[macAddresses.Length][];
             //iterar resultados
             for (int i = 0; i < macAddresses.Length; i++)
             {
-                returnvlaue[i] = tasks[i].Result;
+                returnValue[i] = tasks[i].Result;
             }
 
-            return returnvlaue;
+            return returnValue;
         }
 
         /// <summary>
@@ -523,7 +518,7 @@ namespace SmartEmgLib._SmEmg
         /// is {1 or -1 for reachable, battery}, where battery is -1 when the sensor was not
         /// reached. It is {-2, -1} when no device info could be built.
         /// </summary>
-        private async static System.Threading.Tasks.Task<int[]> CheckStatTask(string macAddress)
+        private async static Task<int[]> CheckStatTask(string macAddress)
         {
             var btDevice = getNewBluetoothDeviceInfo(macAddress);
             if (btDevice == null)
@@ -531,18 +526,16 @@ namespace SmartEmgLib._SmEmg
                 return new int[] { -2 ,-1};
             }
             var emg = new SmEmg(btDevice);
-            string msg = $"EmgID:{emg.Id} Connecting...";
-            AnotarLogger.Debug($"{msg}");
+            AnotarLogger.Debug($"EmgID:{emg.Id} Connecting...");
 
-            var succeed = await System.Threading.Tasks.Task.Run(async () => await emg.ConnectAsync(false));
+            var succeed = await Task.Run(async () => await emg.ConnectAsync(false));
 
             int battery = -1;
             if (succeed)
             {
                 emg.AskBattery_Sync(out battery);
             }
-            msg = $"EmgID:{emg.Id} Connected:{succeed} battery :{emg.Battery}";
-            AnotarLogger.Debug($"{msg}");
+            AnotarLogger.Debug($"EmgID:{emg.Id} Connected:{succeed} battery :{emg.Battery}");
             emg.Disconnect();
             return new int[] { (succeed ? 1 : -1), battery };
         }
@@ -553,10 +546,10 @@ namespace SmartEmgLib._SmEmg
 
             foreach (var address in addressees)
             {
-                var dVice = getNewBluetoothDeviceInfo(address);
-                if (dVice != null)
+                var device = getNewBluetoothDeviceInfo(address);
+                if (device != null)
                 {
-                    dev.Add(dVice);
+                    dev.Add(device);
                 }
             }
 
@@ -578,22 +571,19 @@ namespace SmartEmgLib._SmEmg
 
             SmEmg auxEmg;
 
-            string msg = "[AddBluetoothDeviceToEmgList]";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info("[AddBluetoothDeviceToEmgList]");
 
             if (devices.Length == 0)
                 return false;
 
-            msg = $"Number of BluetoothDevice selected:{devices.Length}.";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info($"Number of BluetoothDevice selected:{devices.Length}.");
 
             SmEmg.ResetAll();
 
             foreach (var dev in devices)
             {
                 auxEmg = new SmEmg(dev);
-                msg = $"[EMG{auxEmg.Id}] Init...";
-                AnotarLogger.Info($"{msg}");
+                AnotarLogger.Info($"[EMG{auxEmg.Id}] Init...");
 
                 auxEmg.Demo = demo;
 
@@ -603,10 +593,8 @@ namespace SmartEmgLib._SmEmg
 
                 SmEmgList.Add(auxEmg);
 
-                msg = $"[EMG{auxEmg.Id}] Address:{auxEmg.BluetoothDevice.DeviceAddress}";
-                AnotarLogger.Debug($"{msg}");
-                msg = $"[EMG{auxEmg.Id}]Init - DONE";
-                AnotarLogger.Debug($"{msg}");
+                AnotarLogger.Debug($"[EMG{auxEmg.Id}] Address:{auxEmg.BluetoothDevice.DeviceAddress}");
+                AnotarLogger.Debug($"[EMG{auxEmg.Id}]Init - DONE");
             }
             return true;
         }
@@ -633,8 +621,7 @@ namespace SmartEmgLib._SmEmg
             _barrierConnect.SetMax(SmEmgList.Count);
             _barrierConnect.Reset();
 
-            var msg = "Connection...";
-            AnotarLogger.Debug($"{msg}");
+            AnotarLogger.Debug("Connection...");
 
             var tasks = new List<Task>();
             foreach (var emg in SmEmgList)
@@ -651,29 +638,24 @@ namespace SmartEmgLib._SmEmg
             // report arrives last runs the block below, once.
             if (_barrierConnect.SetAndTest())
             {
-                string msg;
-                msg = $"All device Connected";
-                AnotarLogger.Info($"{msg}");
-                msg = $"{_successfulConnections.Getcount()} devices connected";
-                AnotarLogger.Info($"{msg}");
-                msg = $"{_failedConnection.Getcount()} devices fail!";
-                AnotarLogger.Info($"{msg}");
+                AnotarLogger.Info("All device Connected");
+                AnotarLogger.Info($"{_successfulConnections.GetCount()} devices connected");
+                AnotarLogger.Info($"{_failedConnection.GetCount()} devices fail!");
 
                 SmEmg.RestartTimer();
-                msg = $"Main Timer Restarted";
-                AnotarLogger.Trace($"{msg}");
+                AnotarLogger.Trace("Main Timer Restarted");
 
                 //Configure
-                int numberEmgSuccefully = (int)_successfulConnections.Getcount();
+                int numberEmgSuccessfully = (int)_successfulConnections.GetCount();
 
                 // Every barrier is sized to the number of sensors that connected, not the size of
                 // the list. Sensors that failed never report start, stop or disconnect, so
                 // counting them would leave the barriers unable to complete.
-                _barrierDisconnect.SetMax(numberEmgSuccefully);
-                _barrierSync.SetMax(numberEmgSuccefully);
-                _barrierStart.SetMax(numberEmgSuccefully);
-                _barrierStop.SetMax(numberEmgSuccefully);
-                _barrierFirstByte.SetMax(numberEmgSuccefully);
+                _barrierDisconnect.SetMax(numberEmgSuccessfully);
+                _barrierSync.SetMax(numberEmgSuccessfully);
+                _barrierStart.SetMax(numberEmgSuccessfully);
+                _barrierStop.SetMax(numberEmgSuccessfully);
+                _barrierFirstByte.SetMax(numberEmgSuccessfully);
 
                 //reset
                 _barrierDisconnect.Reset();
@@ -683,13 +665,13 @@ namespace SmartEmgLib._SmEmg
                 _barrierFirstByte.Reset();
 
                 //Set new state
-                if (numberEmgSuccefully > 0)
+                if (numberEmgSuccessfully > 0)
                     Status = StatusE.Connected;
                 else
                     Status = StatusE.Disconnected;
 
                 //eVENT:  put after setStatatus
-                EvtEmgManager_Connected?.Invoke(numberEmgSuccefully);
+                EvtEmgManager_Connected?.Invoke(numberEmgSuccessfully);
 
             }
         }
@@ -698,8 +680,7 @@ namespace SmartEmgLib._SmEmg
         {
             if (CanDisconnect)
             {
-                var msg = $"Disconnection...";
-                AnotarLogger.Info($"{msg}");
+                AnotarLogger.Info("Disconnection...");
 
                 Status = StatusE.InDisconnection;
 
@@ -730,8 +711,7 @@ namespace SmartEmgLib._SmEmg
                 
                 Status = StatusE.Disconnected;
 
-                msg = $"Disconnection - DONE";
-                AnotarLogger.Debug($"{msg}");
+                AnotarLogger.Debug("Disconnection - DONE");
                 EvtEmgManager_DisConnected?.Invoke(this);
             }
         }
@@ -752,19 +732,16 @@ namespace SmartEmgLib._SmEmg
             if (CanSync || InStarting && SyncMode == SyncModeE.SyncOnStart)
             {
                 Status = StatusE.InSyncing;
-                var msg = $"Sync [iters:{syncIters}, maxDelay:{maxDelta_ms:F3}, alg:{alg} ]...";
-                AnotarLogger.Debug($"{msg}");
+                AnotarLogger.Debug($"Sync [iters:{syncIters}, maxDelay:{maxDelta_ms:F3}, alg:{alg} ]...");
                 var successfulSync = new List<bool>();
                 int i = 0;
                 foreach (var emg in SmEmgList)
                 {
                     if (emg.ConnectionError == false)
                     {
-                        msg = $"{i}) SYNC emg:{emg.Id} ...";
-                        AnotarLogger.Debug($"{msg}");
+                        AnotarLogger.Debug($"{i}) SYNC emg:{emg.Id} ...");
                         successfulSync.Add(emg.SyncTimer(syncIters, maxDelta_ms, alg));
-                        msg = $"{i}) SYNC emg:{emg.Id} DONE";
-                        AnotarLogger.Debug($"{msg}");
+                        AnotarLogger.Debug($"{i}) SYNC emg:{emg.Id} DONE");
                         i++;
                     }
                 }
@@ -791,8 +768,7 @@ namespace SmartEmgLib._SmEmg
                                int syncIters = 10, double maxDelta_ms = 1.5,
                                    SmEmg.SyncDelayAlgE alg = SmEmg.SyncDelayAlgE.LastValue)
         {
-            string msg = "[Start]";
-            AnotarLogger.Debug($"{msg}");
+            AnotarLogger.Debug("[Start]");
             if (Busy)
                 return;
 
@@ -824,7 +800,7 @@ namespace SmartEmgLib._SmEmg
             // CH0_1 and 3 sensors the indices are [0,1], [2,3] and [4,5]. Sensors with
             // ConnectionError are skipped and consume no indices, so the indices stay dense for
             // the orchestrator.
-            int bufferIndices = ch == SmEmg.ChannelsE.CH0_1 ? 2 : 1;
+            int bufferIndices = ch == SmEmg.ChannelsE.CH0_1 ? SmEmg.MAX_CHANNELS : 1;
 
             SmEmg.EnablePacketEvents = false;
 
@@ -846,11 +822,9 @@ namespace SmartEmgLib._SmEmg
                     for (int b = 0; b < buffer_index.Length; b++)
                         buffer_index[b] = c++;
 
-                    msg = $"emg{iSmEmg.Id} changeGain";
-                    AnotarLogger.Debug($"{msg}");
+                    AnotarLogger.Debug($"emg{iSmEmg.Id} changeGain");
                     iSmEmg.ChangeGain(gain);
-                    msg = $"emg{iSmEmg.Id} startingAsync.,..";
-                    AnotarLogger.Debug($"{msg}");
+                    AnotarLogger.Debug($"emg{iSmEmg.Id} startingAsync.,..");
                     // StartAsync is not awaited here. Completion is detected through EvtStarted
                     // and _barrierStart, not when this method returns.
                     iSmEmg.StartAsync(buffer_index, sampleFrequency, filterCutoff, filterEnabled, ch, numberOfSamplesForFrame, guiFrequency, demo);
@@ -865,8 +839,7 @@ namespace SmartEmgLib._SmEmg
             // below runs once per start, after every connected sensor has started.
             if (_barrierStart.SetAndTest())
             {
-                string msg = "All EMG Started";
-                AnotarLogger.Debug($"{msg}");
+                AnotarLogger.Debug("All EMG Started");
 
 
 
@@ -874,7 +847,7 @@ namespace SmartEmgLib._SmEmg
                 // Any previous orchestrator is stopped before a new one replaces it, so two
                 // orchestrators never consume the same sensors.
                 if (Orchestrator != null)
-                    await (Orchestrator?.Stop(true));
+                    await Orchestrator.Stop(true);
                 // The orchestrator gets one stream per started channel. For example, 3 started
                 // sensors in CH0_1 mode give 3 * 2 = 6 streams.
                 Orchestrator = new SmFrameOrchestrator(NumStarted * NumChannels, OrchestratorMode, EventsFrequency, DataFrequency);
@@ -889,8 +862,7 @@ namespace SmartEmgLib._SmEmg
 
         public void StopAllEmg()
         {
-            string msg = "[StopAllEmg]";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info("[StopAllEmg]");
             if (Busy) return;
 
             Status = StatusE.InStopping;
@@ -900,8 +872,7 @@ namespace SmartEmgLib._SmEmg
 
             foreach (var iEmg in SmEmgList)
             {
-                msg = $"EMG{iEmg.Id} Stopping...";
-                AnotarLogger.Debug($"{msg}", iEmg.Id);
+                AnotarLogger.Debug($"EMG{iEmg.Id} Stopping...", iEmg.Id);
                 iEmg.StopAsync();
             }
 
@@ -913,8 +884,7 @@ namespace SmartEmgLib._SmEmg
             // clears NumStarted.
             if (_barrierStop.SetAndTest())
             {
-                string msg = "All EMG Stopped!!";
-                AnotarLogger.Info($"{msg}");
+                AnotarLogger.Info("All EMG Stopped!!");
 
                 //eVENT
                 Status = StatusE.Stopped;
@@ -927,7 +897,6 @@ namespace SmartEmgLib._SmEmg
         public void ChangeGain(SmEmg.AmpGainE g)
         {
             Gain = g;
-            var a = new double[2];
             foreach (var iEmg in SmEmgList)
             {
                 iEmg.ChangeGain(g);
@@ -936,25 +905,25 @@ namespace SmartEmgLib._SmEmg
 
         public void DoBaseline()
         {
-            foreach (var iSoletta in SmEmgList)
+            foreach (var iEmg in SmEmgList)
             {
-                iSoletta.StartCalib();
+                iEmg.StartCalib();
             }
         }
 
         public void SetFilterStatus(bool status)
         {
-            foreach (var iSoletta in SmEmgList)
+            foreach (var iEmg in SmEmgList)
             {
-                iSoletta.SetFilterStatus(status);
+                iEmg.SetFilterStatus(status);
             }
         }
 
         public void SetFilterCutOff(double freq)
         {
-            foreach (var iSoletta in SmEmgList)
+            foreach (var iEmg in SmEmgList)
             {
-                iSoletta.SetFilterCutoffFreq(freq);
+                iEmg.SetFilterCutoffFreq(freq);
             }
         }
         #endregion
@@ -966,7 +935,7 @@ namespace SmartEmgLib._SmEmg
             emg.EvtDisconnected += EmgOnEvtDisconnected;
             emg.EvtSyncFinished += EmgOnEvtSyncFinished;
             emg.EvtStarted += EmgOnEvtStarted;
-            emg.EvtStoppped += EmgOnEvtStoppped;
+            emg.EvtStoppped += EmgOnEvtStopped;
             emg.EvtFirstByte += EmgOnEvtFirstByte;
             emg.EvtStreamError += EmgOnEvtStreamError;
             emg.EvtDataTimeout += EmgOnEvtDataTimeout;
@@ -985,7 +954,7 @@ namespace SmartEmgLib._SmEmg
             emg.EvtDisconnected -= EmgOnEvtDisconnected;
             emg.EvtSyncFinished -= EmgOnEvtSyncFinished;
             emg.EvtStarted -= EmgOnEvtStarted;
-            emg.EvtStoppped -= EmgOnEvtStoppped;
+            emg.EvtStoppped -= EmgOnEvtStopped;
             emg.EvtFirstByte -= EmgOnEvtFirstByte;
             emg.EvtStreamError -= EmgOnEvtStreamError;
             emg.EvtDataTimeout -= EmgOnEvtDataTimeout;
@@ -1000,8 +969,7 @@ namespace SmartEmgLib._SmEmg
         private void EmgOnConnected(SmEmg emg)
         {
             int batt;
-            string msg = @"EVT Connected";
-            AnotarLogger.Info($"{msg}", emg.Id);
+            AnotarLogger.Info("EVT Connected", emg.Id);
 
             emg.AskBattery_Sync(out batt);
             emg.GetSerialAndProducId();
@@ -1015,11 +983,9 @@ namespace SmartEmgLib._SmEmg
         private void EmgOnEvtConnectionError(object sender, System.Net.Sockets.SocketException socketException)
         {
             SmEmg emg = sender as SmEmg;
-            string msg = @"EVT Connection Error !";
-            AnotarLogger.Error($"{msg}", emg.Id);
+            AnotarLogger.Error("EVT Connection Error !", emg.Id);
 
-            msg = "Socket Message: " + socketException.Message + "!";
-            AnotarLogger.Error($"{msg}", emg.Id);
+            AnotarLogger.Error("Socket Message: " + socketException.Message + "!", emg.Id);
 
             _failedConnection.Increment();
             // A sensor that failed to connect is unsubscribed here, so it raises no later events.
@@ -1032,8 +998,7 @@ namespace SmartEmgLib._SmEmg
 
         private void EmgOnEvtDisconnected(SmEmg emg)
         {
-            string msg = "EVT Disconnected.";
-            AnotarLogger.Info($"{msg}", emg.Id);
+            AnotarLogger.Info("EVT Disconnected.", emg.Id);
             Check_IsManagerDisConnected();
         }
 
@@ -1045,29 +1010,25 @@ namespace SmartEmgLib._SmEmg
 
         private async Task EmgOnEvtStarted(SmEmg emg)
         {
-            string msg = $"EVT Started emg:{emg.Id}.";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info($"EVT Started emg:{emg.Id}.");
             await Check_IsManagerStarted();
         }
 
-        private void EmgOnEvtStoppped(SmEmg emg)
+        private void EmgOnEvtStopped(SmEmg emg)
         {
-            string msg = $"EVT Stopped emg:{emg.Id}..";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info($"EVT Stopped emg:{emg.Id}..");
             Check_IsManagerStopped();
         }
 
         private void EmgOnEvtFirstByte(SmEmg emg)
         {
-            string msg = @"EVT First byte received.";
-            AnotarLogger.Info($"{msg}", emg.Id);
+            AnotarLogger.Info("EVT First byte received.", emg.Id);
         }
 
         private void EmgOnEvtDataTimeout(SmEmg emg)
         {
 
-            string msg = @"EVT Data timeout.";
-            AnotarLogger.Warn($"{msg}", emg.Id);
+            AnotarLogger.Warn("EVT Data timeout.", emg.Id);
             EvtEmgItem_DataTimeout?.Invoke(emg);
         }
 
@@ -1075,8 +1036,7 @@ namespace SmartEmgLib._SmEmg
         {
             SmEmg emg = sender as SmEmg;
 
-            string msg = @"EVT Stream error.";
-            AnotarLogger.Error($"{msg}", emg.Id);
+            AnotarLogger.Error("EVT Stream error.", emg.Id);
             EvtEmgItem_StreamError?.Invoke(emg);
         }
         private void EmgOnEvtStatusUpdate(SmEmg sender, SmEmgStatus status)
@@ -1118,13 +1078,11 @@ namespace SmartEmgLib._SmEmg
                 {
                     if (iSmEmg.StreamId[i] == streamId)
                     {
-                        var a = iSmEmg.Calib[i];
-                        return a;
+                        return iSmEmg.Calib[i];
                     }
                 }
             }
-            string msg = "No calib value";
-            AnotarLogger.Error($"{msg}");
+            AnotarLogger.Error("No calib value");
             return 0;
         }
         #endregion
@@ -1226,8 +1184,7 @@ namespace SmartEmgLib._SmEmg
         }
         public void StartSave()
         {
-            string msg = "[StartSave]";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info("[StartSave]");
             // Saving is a separate status, and StopSave returns to Started. CanSave and Online
             // both treat this status as an active acquisition.
             Status = StatusE.Saving;
@@ -1235,8 +1192,7 @@ namespace SmartEmgLib._SmEmg
         }
         public void StopSave()
         {
-            string msg = "[StopSave]";
-            AnotarLogger.Info($"{msg}");
+            AnotarLogger.Info("[StopSave]");
             Orchestrator.StopSaveStream();
             Status = StatusE.Started;
         }
@@ -1269,11 +1225,11 @@ namespace SmartEmgLib._SmEmg
                     }
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
                 var msg = string.Format("Exception occurred in 'Void SaveOnFileSync(String, String, SmEmgSyncFrame[], Int32, Int32, Double, AmpGainE, Boolean)'.  dir '{0}' name '{1}' emgData '{2}' nEmg '{3}' nChannels '{4}' freq '{5}' gain '{6}' en_mV '{7}'", dir, name, emgData, nEmg, nChannels, freq, gain, en_mV);
                 if (AnotarLogger.IsErrorEnabled)
-                    AnotarLogger.Error(Ex, msg);
+                    AnotarLogger.Error(ex, msg);
                 throw;
             }
         }
