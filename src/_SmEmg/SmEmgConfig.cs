@@ -186,8 +186,8 @@ namespace SmartEmgLib._SmEmg
             }
             catch (Exception e)
             {
-                AnotarLogger.Error($"{e.Message}");
-                AnotarLogger.Error($"{e.StackTrace}");
+                AnotarLogger.Error(e.Message);
+                AnotarLogger.Error(e.StackTrace);
             }
             return null;
 

@@ -70,8 +70,8 @@ namespace SmartEmgLib._SmEmg
 
                     for (int j = 0; j < count; j++)
                     {
-                        writer.Write((double)Streams[i].Samples[j].Sample);
-                        writer.Write((long)Streams[i].Samples[j].Time_us);
+                        writer.Write(Streams[i].Samples[j].Sample);
+                        writer.Write(Streams[i].Samples[j].Time_us);
                     }
                 }
             }

@@ -29,7 +29,7 @@ namespace SmartEmgLib._SmEmg
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         int GetFrameId(double period_us)
         {
-            return (int)Math.Round(((1.0 * Time_us) / period_us));
+            return (int)Math.Round(Time_us / period_us);
         }
 
         public static double GetSample_mV(SmEmg.AmpGainE g, double sample)

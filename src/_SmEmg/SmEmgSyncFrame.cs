@@ -23,7 +23,7 @@ namespace SmartEmgLib._SmEmg
         {
             float[] floats = new float[this.Samples.Length + 2];
             floats[0] = (float)this.Time_us;
-            floats[1] = (float)this.FrameId;
+            floats[1] = this.FrameId;
             for (int i = 0; i < this.Samples.Length;i++)
             {
                 floats[i+2] = (float)this.Samples[i];
@@ -44,7 +44,7 @@ namespace SmartEmgLib._SmEmg
             {
                 arrDouble[i] = Esp32AdcFixer.Get_mV(gain, Samples[i]);
             }
-            return new SmEmgSyncFrame(Time_us, FrameId, arrDouble.ToArray());
+            return new SmEmgSyncFrame(Time_us, FrameId, arrDouble);
         }
     }
 

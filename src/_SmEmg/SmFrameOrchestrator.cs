@@ -65,10 +65,10 @@ namespace SmartEmgLib._SmEmg
         private int _evtRefreshFreq = -1;
 
         //stats vars
-        private SmartEmgLib.Utils.HiPrecisionFrequency _frameFreq = new Utils.HiPrecisionFrequency(0.5);
-        private SmartEmgLib.Utils.HiPrecisionFrequency _streamsFreq = new Utils.HiPrecisionFrequency(0.5);
-        private SmartEmgLib.Utils.HiPrecisionFrequency _syncFreq = new Utils.HiPrecisionFrequency(0.5);
-        private SmartEmgLib.Utils.HiPrecisionFrequency _syncEvtFreq = new Utils.HiPrecisionFrequency(0.5);
+        private HiPrecisionFrequency _frameFreq = new HiPrecisionFrequency(0.5);
+        private HiPrecisionFrequency _streamsFreq = new HiPrecisionFrequency(0.5);
+        private HiPrecisionFrequency _syncFreq = new HiPrecisionFrequency(0.5);
+        private HiPrecisionFrequency _syncEvtFreq = new HiPrecisionFrequency(0.5);
 
 
         /// <summary>
@@ -85,15 +85,15 @@ namespace SmartEmgLib._SmEmg
         private Queue<SmEmgSyncFrame> _savedData = new Queue<SmEmgSyncFrame>();
 
         private Stopwatch _stopwatch = new Stopwatch();
-        public SmFrameOrchestrator(int totNumChannels, DataModeE dataaMode, int evtRefreshFreq, int dataFreq   )
+        public SmFrameOrchestrator(int totNumChannels, DataModeE dataMode, int evtRefreshFreq, int dataFreq   )
         {
-            _dataOutMode = dataaMode;
+            _dataOutMode = dataMode;
             TotalNumStreams = totNumChannels;
 
             // A frame lasts one sample period, as the samples' FrameId does; events follow
             // evtRefreshFreq. At 500 Hz and 100 Hz that gives 2,000 us per frame and 10 ms per event.
-            DataPeriod_us = (1000.0 * 1000 / (double)dataFreq);
-            EventPeriod_ms = (1000.0 / (double)evtRefreshFreq);
+            DataPeriod_us = (1000.0 * 1000 / dataFreq);
+            EventPeriod_ms = (1000.0 / evtRefreshFreq);
 
             _evtRefreshFreq = evtRefreshFreq;
 
@@ -110,11 +110,11 @@ namespace SmartEmgLib._SmEmg
         bool _started = false;
 
         SmEmg[] _emgList;
-        public void Start( SmEmg[] mmgList)
+        public void Start( SmEmg[] emgList)
         {
             if (_started==false)
             {
-                _emgList = mmgList;
+                _emgList = emgList;
                 _started = true;
 
                 _stopwatch.Restart();
@@ -427,12 +427,12 @@ namespace SmartEmgLib._SmEmg
         {
             if (DEBUG_ORCH)
             {
-                string sss = $"Frames arrived from stream[{streamId}]: ";
+                string text = $"Frames arrived from stream[{streamId}]: ";
                 foreach (SmEmgFrameSample frame in frames)
                 {
-                    sss += $"{frame.FrameId}, ";
+                    text += $"{frame.FrameId}, ";
                 }
-                Console.WriteLine(sss);
+                Console.WriteLine(text);
             }
             foreach (SmEmgFrameSample frame in frames)
             {
@@ -604,7 +604,7 @@ namespace SmartEmgLib._SmEmg
 
         public int FramesAvaliable { get {
                 // Read without taking the queue lock.
-                return _queueBuffer.Count();
+                return _queueBuffer.Count;
             } }
 
 
