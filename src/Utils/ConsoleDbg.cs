@@ -27,8 +27,7 @@ namespace SmartEmgLib.Utils
         {
             if(this.EnableDebug | force)
             {
-                string newString = "\n";
-                AnotarLogger.Debug($"{newString}");
+                AnotarLogger.Debug("\n");
             }
         }
         public void Dbg(string str, bool force = false)
@@ -38,7 +37,7 @@ namespace SmartEmgLib.Utils
                 // The row is padded to three characters, e.g. "  7> text".
                 string output = $"{$"{row}".PadLeft(3)}> {str}";
 
-                AnotarLogger.Debug($"{output}");
+                AnotarLogger.Debug(output);
                 row++;
             }
         }
@@ -66,7 +65,7 @@ namespace SmartEmgLib.Utils
             StringBuilder sb = new StringBuilder();
             int index = 0;
             sb.Append($"size:{arr.Length}");
-            sb.Append($" >> ");
+            sb.Append(" >> ");
             foreach (var x in arr)
             {
                 sb.Append(Dbg(x, $"{index}".PadLeft(3) + ") "));

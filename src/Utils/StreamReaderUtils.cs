@@ -57,13 +57,13 @@ namespace SmartEmgLib.Utils
             }
             catch (IOException ie)
             {
-                _clc.Dbg($"IOException");
-                _clc.Dbg($"{ie.ToString()}");
+                _clc.Dbg("IOException");
+                _clc.Dbg(ie.ToString());
             }
             catch (ObjectDisposedException ode)
             {
-                _clc.Dbg($"Disposed Exception");
-                _clc.Dbg($"{ode.ToString()}");
+                _clc.Dbg("Disposed Exception");
+                _clc.Dbg(ode.ToString());
             }
             return ret.ToArray();
         }
@@ -88,7 +88,7 @@ namespace SmartEmgLib.Utils
             int byteReadedTot = 0;
             int readed = 0;
             timer.Start();
-            _clc.Dbg($"[Active Flush]", forceDebug);
+            _clc.Dbg("[Active Flush]", forceDebug);
             
 
             try

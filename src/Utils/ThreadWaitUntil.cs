@@ -1,6 +1,6 @@
 namespace SmartEmgLib.Utils
 {
-    class ThradWaitUntil
+    class ThreadWaitUntil
     {
         /// <summary>
         /// Spins while Var stays true. Returns true if it timed out, false if Var cleared first. An

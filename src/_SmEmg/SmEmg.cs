@@ -611,7 +611,7 @@ namespace SmartEmgLib._SmEmg
 
                 // This waits for the acquisition loop to clear _started, giving up after 5000 ms
                 // measured on the aux timer.
-                if (ThradWaitUntil.WaitUntilPosOrExpired(ref _started, ref _auxTimer, 5000))
+                if (ThreadWaitUntil.WaitUntilPosOrExpired(ref _started, ref _auxTimer, 5000))
                 {
                     Console.WriteLine("Expired");
                 }
@@ -1227,7 +1227,7 @@ namespace SmartEmgLib._SmEmg
             }
             catch (Exception e)
             {
-                var tmp = $"Exception occurred in 'Void LowPriorityThreadLoop()'. ";
+                var tmp = "Exception occurred in 'Void LowPriorityThreadLoop()'. ";
                 if (AnotarLogger.IsErrorEnabled)
                     AnotarLogger.ErrorException(tmp, e);
                 throw;

@@ -1,11 +1,3 @@
-using PropertyChanged;
-using SmLib.Ini;
-using System.Collections.Generic;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Timers;
-using System.Windows;
-using System.Xml.Serialization;
-
 namespace SmartEmgLib._SmEmg
 {
     /// <summary>

@@ -1,9 +1,3 @@
-using InTheHand.Net;
-using Newtonsoft.Json;
-using NLog;
-using System.Windows;
-using SmLib.Ini;
-
 namespace SmartEmgLib._SmEmg
 {
     /// <summary>
