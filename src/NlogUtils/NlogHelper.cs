@@ -30,11 +30,11 @@ namespace SmartEmgLib.NlogUtils
                 }
             }
 
-            NLog.Targets.FileTarget getFileTarget = NLog.LogManager.Configuration.AllTargets
+            NLog.Targets.FileTarget fileTarget = NLog.LogManager.Configuration.AllTargets
                                         .FirstOrDefault(t => t is NLog.Targets.FileTarget) as NLog.Targets.FileTarget;
             // Renders the file name with an Info event; the result is empty when no FileTarget is
             // configured.
-            string logFile = getFileTarget == null ? string.Empty : getFileTarget.FileName.Render(new NLog.LogEventInfo { Level = NLog.LogLevel.Info });
+            string logFile = fileTarget == null ? string.Empty : fileTarget.FileName.Render(new NLog.LogEventInfo { Level = NLog.LogLevel.Info });
 
             System.Console.WriteLine($"LogPath:{logFile}");
             MyLog = NLog.LogManager.GetCurrentClassLogger();

@@ -35,10 +35,10 @@ namespace SmartEmgLib._SmEmg
         {
             try
             {
-                using BluetoothClient _bluetoothClient = new BluetoothClient();
+                using BluetoothClient bluetoothClient = new BluetoothClient();
 
                 // look for available device that need the authentication
-                IReadOnlyCollection<BluetoothDeviceInfo> devices = _bluetoothClient.DiscoverDevices();  // runs for 10 second
+                IReadOnlyCollection<BluetoothDeviceInfo> devices = bluetoothClient.DiscoverDevices();  // runs for 10 second
 
                 List<BluetoothDeviceInfo> ret = new List<BluetoothDeviceInfo>();
 

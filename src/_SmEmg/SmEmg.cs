@@ -199,13 +199,13 @@ namespace SmartEmgLib._SmEmg
 
         #endregion Fields
 
-        #region Satic
+        #region Static
 
         public static bool EnablePacketEvents { get; set; } = false;
 
         public static bool EnableQueue { get; set; } = false;
 
-        #endregion Satic
+        #endregion Static
 
         #region Fodyobservable
 
